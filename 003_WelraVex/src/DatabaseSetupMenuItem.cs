@@ -96,7 +96,7 @@ namespace WelraVex.MenuItems
 
 					if (Common.IsSqlJob(Parent))
 					{
-						typeFilter = ObjectContextMenuGroup.SqlJob;
+						typeFilter = ObjectContextMenuGroup.JobFolder;
 					}
 
 					var dbObjectList = await DBObject.LoadAsync(typeFilter, Parent.Connection.ConnectionString, databaseContext);

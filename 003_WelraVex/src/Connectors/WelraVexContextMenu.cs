@@ -457,7 +457,7 @@ namespace WelraVex.MenuItems
 				progress.Preparing("Reading from database");
 				var dbObjects = context switch
 				{
-					OperationContextType.Database => await Database.DBObject.LoadAsync(Framework.ObjectContextMenuGroup.DatabaseEdit, connectionString, dbCtx),
+					OperationContextType.Database => await Database.DBObject.LoadAsync(Framework.ObjectContextMenuGroup.Database, connectionString, dbCtx),
 					_ => new List<Database.DBObject>() { new(urn, connectionString, parentContextUrn, dbCtx) }
 				};
 
@@ -474,7 +474,7 @@ namespace WelraVex.MenuItems
 					var files = await vcs.GetFilesFromRepo(dbObjects, progress, cancellationToken, progressWindow);
 
 					var result = await operation(vcs, files, progress, cancellationToken, progressWindow);
-					await progressWindow.Done(result ? MessageType.Success : MessageType.Cancel);
+					await progressWindow.Done(result ? MessageType.Complete : MessageType.Cancel);
 				}
 			}
 			catch (OperationCanceledException)

@@ -11,7 +11,6 @@ using WelraVex.Extensions;
 using WelraVex.Logging;
 using WelraVex.Licensing;
 using WelraVex.Utils;
-using WelraVex.Structure;
 using Newtonsoft.Json;
 using System.Security.Policy;
 using Newtonsoft.Json.Converters;

@@ -14,6 +14,7 @@ using Atlassian.Bitbucket;
 using GitHub;
 using GitLab;
 using WelraVex.Logging;
+using WelraVex.Utils;
 using WelraVex.VCS.OAuth2;
 
 namespace WelraVex.VCS;
@@ -364,7 +365,7 @@ internal class GcmHelper : IDisposable
             Terminal = new WindowsTerminal(Trace, Trace2);
             SystemPrompts = new WindowsSystemPrompts();
             Git = new NoGit();
-            Settings = new Settings(Environment, Git);
+            Settings = new GitCredentialManager.Settings(Environment, Git);
             CredentialStore = new WindowsCredentialManager(Settings.CredentialNamespace);
             HttpClientFactory = new WelraVexHttpClientFactory(FileSystem, Trace, Trace2, Settings, Streams);
 

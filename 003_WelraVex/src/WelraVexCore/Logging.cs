@@ -9,6 +9,7 @@ using WelraVex.Database;
 using WelraVex.Extensions;
 using WelraVex.Forms;
 using WelraVex.Licensing;
+using WelraVex.Utils;
 using WelraVex.VCS;
 
 using NLog;
@@ -580,16 +581,16 @@ namespace WelraVex.Logging
             private static string ShortName(Framework.ObjectContextMenuGroup type)
                 => type switch
                 {
-                    Framework.ObjectContextMenuGroup.FunctionScalar => "FuncScalar",
-                    Framework.ObjectContextMenuGroup.FunctionTable => "FuncTable",
-                    Framework.ObjectContextMenuGroup.StoredProcedure => "SP",
-                    Framework.ObjectContextMenuGroup.SequenceObj => "Seq",
+                    Framework.ObjectContextMenuGroup.ScalarFunction => "FuncScalar",
+                    Framework.ObjectContextMenuGroup.TableFunction => "FuncTable",
+                    Framework.ObjectContextMenuGroup.Procedure => "SP",
+                    Framework.ObjectContextMenuGroup.Sequence => "Seq",
                     Framework.ObjectContextMenuGroup.Database => "DB",
                     Framework.ObjectContextMenuGroup.Synonym => "Syn",
                     Framework.ObjectContextMenuGroup.UserDefinedDataType => "UDDT",
                     Framework.ObjectContextMenuGroup.UserDefinedTableType => "UDTT",
                     Framework.ObjectContextMenuGroup.DdlTrigger => "DdlTr",
-                    Framework.ObjectContextMenuGroup.Assembly => "Asm",
+                    Framework.ObjectContextMenuGroup.SqlAssembly => "Asm",
                     Framework.ObjectContextMenuGroup.Job => "Job",
                     _ => type.ToString()
                 };

@@ -10,7 +10,7 @@ using WelraVex.Database;
 using WelraVex.Extensions;
 using WelraVex.Logging;
 using WelraVex.Utils.Toasts;
-using WelraVex.Utils.Toasts.Logic;
+using static WelraVex.Utils.Toasts.Logic;
 using WelraVex.VCS;
 using Button = System.Windows.Forms.Button;
 using Control = System.Windows.Forms.Control;

@@ -2,7 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Text;
-using Framework;
+using WelraVex.Framework;
 using Microsoft.SqlServer.TransactSql.ScriptDom;
 using WelraVex.Database;
 
@@ -29,8 +29,8 @@ namespace WelraVex.Utils
             ObjectContextMenuGroup.TableFunction,
             ObjectContextMenuGroup.InlineTableFunction,
             ObjectContextMenuGroup.FunctionFolder,
-            ObjectContextMenuGroup.StoredProcedure,
-            ObjectContextMenuGroup.StoredProcedureFolder,
+            ObjectContextMenuGroup.Procedure,
+            ObjectContextMenuGroup.ProcedureFolder,
             ObjectContextMenuGroup.ClrStoredProcedure,
             ObjectContextMenuGroup.Trigger,
             ObjectContextMenuGroup.TriggerFolder,

@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Text.RegularExpressions;
-using Framework;
+using WelraVex.Framework;
 using Microsoft.SqlServer.TransactSql.ScriptDom;
 using WelraVex.Database;
 using WelraVex.VCS;
@@ -128,6 +128,8 @@ namespace WelraVex.Utils
 
                     dirName = typeDirName;
                 }
+                else if (!connectionInfo.PutSchemaInFileName)
+                    schema = Path.GetFileName(Path.GetDirectoryName(typeDir)) ?? string.Empty;
 
                 directory = typeDir;
             }
@@ -179,7 +181,7 @@ namespace WelraVex.Utils
 
             foreach (ObjectContextMenuGroup x in Enum.GetValues(typeof(ObjectContextMenuGroup)).Cast<ObjectContextMenuGroup>())
             {
-                if (x != ObjectContextMenuGroup.Drop
+                if (x != ObjectContextMenuGroup.Drop && x != ObjectContextMenuGroup.Database
                     && !x.ToString().EndsWith("Folder", StringComparison.Ordinal)
                     && string.Equals(connectionInfo.GetObjectTypeOutputFolderName(x), folderName, StringComparison.OrdinalIgnoreCase))
                     return x;

@@ -5,6 +5,7 @@ using System.IO;
 using System.Windows.Forms;
 using WelraVex.Extensions;
 using WelraVex.Logging;
+using WelraVex.Utils;
 
 namespace WelraVex.Licensing;
 internal record LicenseModel(LicenseType Type, string Quantity, DateTime IssueDate, DateTime UpgradeCutoffDate, DateTime SupportCutoffDate, bool IsSubscription, string? Key = null, LicenseHolder? Holder = null)
@@ -75,6 +76,8 @@ internal record LicenseModel(LicenseType Type, string Quantity, DateTime IssueDa
     public string DiagnosticVersion =>
     $"{Common.ProductVersionComponents.Major}.{Common.ProductVersionComponents.Minor}.{Common.ProductVersionComponents.Build}.{LicenseTierDescription}";
 
+    public string TelemetryVersion => DiagnosticVersion;
+
     public bool IsKeyFile => Key != null || TrialInfo?.Type == TrialType.Keyfile;
 
     public static bool IsProperlyLicensed(Database.DatabaseContext dbCtx, IWin32Window? parentWindow = null, bool allowIfExpressEdition = true)
@@ -112,7 +115,7 @@ internal record LicenseModel(LicenseType Type, string Quantity, DateTime IssueDa
         var prompt = Forms.TrialPromptForm.PromptMode.StartTrial;
         if (Instance.IsExpiredTrial)
             prompt = Forms.TrialPromptForm.PromptMode.TrialExpiredPurchasePro;
-        else if (!Instance.ReleaseIsWithinUpgradeWindow)
+        else if (!Instance.ReleaseIsWithinUpgradeWindow || (Instance.IsPaidLicense && !Instance.SubscriptionIsActive))
             prompt = Forms.TrialPromptForm.PromptMode.UpgradeWindowExceeded;
 
         new Forms.TrialPromptForm(prompt).ShowDialogWithinSsms(parentWindow);
@@ -137,11 +140,11 @@ internal record LicenseModel(LicenseType Type, string Quantity, DateTime IssueDa
         var issueDate = keyData.LicenseDate.LocalDateTime.Date;
         var serverDate = keyData.EndDate?.LocalDateTime.Date ?? DateTime.MaxValue;
         var upgrade = keyData.IsSubscription()
-            ? LicenseExpirationOverrides.GetEffectiveCutoff(@ref: @ref, profileCutoff: serverDate)
+            ? LicenseExpirationOverrides.GetEffectiveCutoff(reference: @ref, keyfileCutoff: serverDate)
             : serverDate;
         var serverDate2 = keyData.SupportEndDate?.LocalDateTime.Date ?? keyData.EndDate?.LocalDateTime.Date ?? DateTime.MaxValue;
         var support = keyData.IsSubscription()
-            ? LicenseExpirationOverrides.GetEffectiveCutoff(@ref: @ref, profileCutoff: serverDate2)
+            ? LicenseExpirationOverrides.GetEffectiveCutoff(reference: @ref, keyfileCutoff: serverDate2)
             : serverDate2;
 
         return keyData.License switch
@@ -222,8 +225,8 @@ internal record LicenseModel(LicenseType Type, string Quantity, DateTime IssueDa
             else
             {
                 ApplicationLog.Error("LicenseActivateError", "Not loaded: " + Path.GetFileName(dlg.FileName));
-                Common.ShowErrorMessageBox("Error loading license.");
-                KeyfileFunctions.RenameInvalidKeyfile();
+                var renamed = KeyfileFunctions.RenameInvalidKeyfile();
+                Common.ShowErrorMessageBox("Error loading license." + (renamed == null ? "" : " The key file is not valid and was renamed to " + Path.GetFileName(renamed) + "."));
             }
         }
         catch (Exception ex)

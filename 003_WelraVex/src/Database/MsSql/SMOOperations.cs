@@ -1,4 +1,4 @@
-using Framework;
+using WelraVex.Framework;
 using Microsoft.SqlServer.Management.Sdk.Sfc;
 using Microsoft.SqlServer.Management.Smo;
 using SSMSAddin.Database.MsSql;
@@ -38,9 +38,9 @@ namespace WelraVex.Database
         private readonly CancellationToken _cancellationToken;
 
         public static readonly ObjectContextMenuGroup[] SUPPORTED_TYPES = new ObjectContextMenuGroup[] {
-            ObjectContextMenuGroup.Tables,
-            ObjectContextMenuGroup.Triggers,
-            ObjectContextMenuGroup.Indexes
+            ObjectContextMenuGroup.Table,
+            ObjectContextMenuGroup.Trigger,
+            ObjectContextMenuGroup.Index
         };
 
         public bool IncludeSystemNames
@@ -79,7 +79,7 @@ namespace WelraVex.Database
             ConnectionRetryHelper.ExecuteWithRetry(
                 () => _server.ConnectionContext.Connect(),
                 maxRetries: 3,
-                delayMs: 1000,
+                baseDelayMs: 1000,
                 operationName: "SMO Server Connection");
 
             _server.SetDefaultInitFields(typeof(StoredProcedure), "IsSystemObject");
@@ -177,7 +177,7 @@ namespace WelraVex.Database
             var scriptCollection = ConnectionRetryHelper.ExecuteWithRetry(
                 () => scripter.Script(indexUrns),
                 maxRetries: 3,
-                delayMs: 1000,
+                baseDelayMs: 1000,
                 operationName: $"Script ViewIndex");
 
             if (scriptCollection.Count == 0) throw new ObjectNotFoundException(viewSchema, viewName, _db);
@@ -459,7 +459,7 @@ namespace WelraVex.Database
             return result;
         }
 
-        public IEnumerable<(string name, string schema)> GetSecurityPolicies()
+        public IEnumerable<(string Name, string Schema)> GetSecurityPolicies()
         {
             const string existsSql = "select object_id('sys.security_policies')";
             DataSet existenceResult = _db.ExecuteWithResults(existsSql);
@@ -657,7 +657,7 @@ namespace WelraVex.Database
             var scriptCollection = ConnectionRetryHelper.ExecuteWithRetry(
                 () => scripter.Script(urns),
                 maxRetries: 3,
-                delayMs: 1000,
+                baseDelayMs: 1000,
                 operationName: $"Script {type}");
 
             if (scriptCollection.Count == 0) throw new ObjectNotFoundException(schema, name, _db);
@@ -761,7 +761,7 @@ namespace WelraVex.Database
         // Use for objects that don't require ordering logic
         public Dictionary<string, string> ScriptBulkNonSMO(IEnumerable<DBObject.Signature> data, ObjectContextMenuGroup objectType, IProgress<CommitProgressForm.ProgressLog> progress, out IEnumerable<UnreadableReport> unreadable)
         {
-            if (!new[] { ObjectContextMenuGroup.Procedures, ObjectContextMenuGroup.Views, ObjectContextMenuGroup.Functions, ObjectContextMenuGroup.UserDefinedTypes, ObjectContextMenuGroup.UserDefinedFunctions }.Contains(objectType))
+            if (!new[] { ObjectContextMenuGroup.Procedure, ObjectContextMenuGroup.View, ObjectContextMenuGroup.ScalarFunction, ObjectContextMenuGroup.TableFunction, ObjectContextMenuGroup.UserDefinedFunction }.Contains(objectType))
             {
                 var notSupported = new Exception($"Bulk scripting not supported for type: {objectType}");
                 ExceptionHandler.Log(notSupported, nameof(ScriptBulkNonSMO));
@@ -833,7 +833,7 @@ namespace WelraVex.Database
                 phaseSw.Restart();
             }
             int toScriptCount = 0;
-            int requestedCount = data.Count(x => x.DataObjectType == ObjectContextMenuGroup.Tables);
+            int requestedCount = data.Count(x => x.DataObjectType == ObjectContextMenuGroup.Table);
 
             Scripter GetScripter(List<UnreadableReport> unreadableByName, Server server, ScriptingOptions scriptingOptions)
             {
@@ -872,7 +872,7 @@ namespace WelraVex.Database
                     return ConnectionRetryHelper.ExecuteWithRetry(
                         () => scripter.EnumScript(tables.Cast<SqlSmoObject>().ToArray()).ToList(),
                         maxRetries: 3,
-                        delayMs: 1000,
+                        baseDelayMs: 1000,
                         operationName: $"Bulk Table Scripts (EnumScript)");
                 }
             }
@@ -886,7 +886,7 @@ namespace WelraVex.Database
                         (_) => new List<string>(),
                         out var collisions
                     );
-                    LogConflicts(ObjectContextMenuGroup.Tables, collisions);
+                    LogConflicts(ObjectContextMenuGroup.Table, collisions);
 
                     var currentSeparation = new List<string>();
                     foreach (string someSQL in tableScripts)
@@ -1035,7 +1035,7 @@ namespace WelraVex.Database
             IEnumerable<Table> toScript;
             using (steadyProgress.GetConstantThrobber(new CommitProgressForm.ProgressLog(CommitProgressForm.MessageType.Reading, $"Enumerating tables... {{0}}")))
             {
-                var oToScript = data.Where(x => x.DataObjectType == ObjectContextMenuGroup.Tables).ToList();
+                var oToScript = data.Where(x => x.DataObjectType == ObjectContextMenuGroup.Table).ToList();
                 toScriptCount = oToScript.Count;
                 toScript = oToScript.Select(x => SmoItem<Table>(_db.Tables, x.Name, x.Schema)).ToList();
                 if (toScript.Any(x => x == null))
@@ -1090,24 +1090,24 @@ namespace WelraVex.Database
             catch (FailedOperationException f)
             {
                 // SMO sucks
-                _ = progress.Warn(f.Message);
+                progress.Warn(f.Message);
                 ExceptionHandler.Warn(f, "smo-failed-bulk-tables", $"Op:{f.Operation}, SET:{f.SmoExceptionType}, ObjType:{f.FailedObject.GetType().Name}");
                 if (f.InnerException != null)
                 {
-                    _ = progress.Warn(f.InnerException.Message);
+                    progress.Warn(f.InnerException.Message);
                     ExceptionHandler.Warn(f.InnerException, "smo-failed-bulk-tables-inner");
                     if (f.InnerException.InnerException != null)
                     {
-                        _ = progress.Warn(f.InnerException.InnerException.Message);
+                        progress.Warn(f.InnerException.InnerException.Message);
                         ExceptionHandler.Warn(f.InnerException.InnerException, "smo-failed-bulk-tables-inner-inner");
                         if (f.InnerException.InnerException.InnerException != null)
                         {
-                            _ = progress.Warn(f.InnerException.InnerException.InnerException.Message);
+                            progress.Warn(f.InnerException.InnerException.InnerException.Message);
                             ExceptionHandler.Warn(f.InnerException.InnerException.InnerException, "smo-failed-bulk-tables-inner-inner-inner");
                         }
                     }
                 }
-                _ = progress.Warn("Retrying with individual table scripting");
+                progress.Warn("Retrying with individual table scripting");
                 unreadable = unreadableByName;
                 return new Dictionary<string, string>();
             }
@@ -1138,7 +1138,7 @@ namespace WelraVex.Database
         public static void ReportAnyDiscrepancies(List<DBObject> data, ObjectContextMenuGroup objectType, Dictionary<string, string> gatheredScripts)
         {
             Dictionary<string, List<string>> reference = new Dictionary<string, List<string>>();
-            Func<string, string> AnonymizeSqlScript = (string sql) => objectType == ObjectContextMenuGroup.Tables
+            Func<string, string> AnonymizeSqlScript = (string sql) => objectType == ObjectContextMenuGroup.Table
                 ? WelraVex.Logging.LoggingRedactor.AnonymizeSqlTableScript(sql)
                 : WelraVex.Logging.LoggingRedactor.AnonymizeSqlScript(sql);
             foreach (DBObject obj in data.Where(x => x.DataObjectType == objectType))
@@ -1207,15 +1207,15 @@ namespace WelraVex.Database
             string oType;
             switch (objectType)
             {
-                case ObjectContextMenuGroup.Procedures:
+                case ObjectContextMenuGroup.Procedure:
                     oType = $@"= 'P'";
                     break;
-                case ObjectContextMenuGroup.Views:
+                case ObjectContextMenuGroup.View:
                     oType = $@"= 'V'";
                     break;
-                case ObjectContextMenuGroup.Functions:
-                case ObjectContextMenuGroup.UserDefinedTypes:
-                case ObjectContextMenuGroup.UserDefinedFunctions:
+                case ObjectContextMenuGroup.ScalarFunction:
+                case ObjectContextMenuGroup.TableFunction:
+                case ObjectContextMenuGroup.UserDefinedFunction:
                     oType = $@"IN ('FN', 'IF', 'TF')";
                     break;
                 default:
@@ -1235,7 +1235,7 @@ namespace WelraVex.Database
             }
             var dataSet = db.ExecuteWithResults(sql);
             var queryResults = ObjectQuery(dataSet).ToList();
-            if (objectType == ObjectContextMenuGroup.Views) queryResults = IncludeViewIndexes(queryResults, db).ToList();
+            if (objectType == ObjectContextMenuGroup.View) queryResults = IncludeViewIndexes(queryResults, db).ToList();
             queryResults = GetExtendedProperties(queryResults, db, objectType).ToList();
             return queryResults.ToList();
         }
@@ -1245,15 +1245,15 @@ namespace WelraVex.Database
             IEnumerable<ExtendedProperty> extendedProperties;
             switch (objectType)
             {
-                case ObjectContextMenuGroup.Procedures:
+                case ObjectContextMenuGroup.Procedure:
                     extendedProperties = ExtendedProperty.GetForStoredProcedures(db);
                     break;
-                case ObjectContextMenuGroup.Views:
+                case ObjectContextMenuGroup.View:
                     extendedProperties = ExtendedProperty.GetForViews(db);
                     break;
-                case ObjectContextMenuGroup.Functions:
-                case ObjectContextMenuGroup.UserDefinedFunctions:
-                case ObjectContextMenuGroup.UserDefinedTypes:
+                case ObjectContextMenuGroup.ScalarFunction:
+                case ObjectContextMenuGroup.UserDefinedFunction:
+                case ObjectContextMenuGroup.TableFunction:
                     extendedProperties = ExtendedProperty.GetForFunctions(db);
                     break;
                 default:
@@ -1262,7 +1262,7 @@ namespace WelraVex.Database
             return scripts.Select(x =>
             {
                 string objScript = x.object_script;
-                foreach (var ep in extendedProperties.Where(p => p.Schema == x.schema_name && x.object_name == (objectType == ObjectContextMenuGroup.Procedures ? p.Procedure : objectType == ObjectContextMenuGroup.Views ? p.View : p.Function)).OrderBy(p=>p))
+                foreach (var ep in extendedProperties.Where(p => p.Schema == x.schema_name && x.object_name == (objectType == ObjectContextMenuGroup.Procedure ? p.Procedure : objectType == ObjectContextMenuGroup.View ? p.View : p.Function)).OrderBy(p=>p))
                 {
                     objScript += Environment.NewLine + ep.GetScript();
                 }

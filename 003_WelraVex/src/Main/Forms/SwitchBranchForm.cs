@@ -24,13 +24,13 @@ namespace WelraVex.Forms
 		public string SelectedBranch
 		{
 			get => _selectedBranch;
-			set => SetField(ref _selectedBranch, value, nameof(IsSelectionProbablyValid), nameof(IsNewBranchCreationRequested));
+			set => SetField(ref _selectedBranch, value, new[] { nameof(IsSelectionProbablyValid), nameof(IsNewBranchCreationRequested) });
 		}
 
 		public string NewBranchName
 		{
 			get => _newBranchName;
-			set => SetField(ref _newBranchName, value);
+			set => SetField(ref _newBranchName, value, new[] { nameof(IsSelectionProbablyValid) });
 		}
 
 		public string NewFromBranchName
@@ -75,10 +75,10 @@ namespace WelraVex.Forms
 				using var repo = await LibGit2SharpRepo.Open(_connection, progress, cancellationToken, parentWindow: parentWindow);
 
 				progress.Report("Reading branches...", CommitProgressForm.MessageType.Reading, "ReadingBranches");
-				foreach (var branch in repo.GetBranches(true, showRemote: true, showIdentifier: true))
+				foreach (var branch in repo.GetBranches(true, removeRemoteName: true, excludeHead: true))
 				{
 					cancellationToken.ThrowIfCancellationRequested();
-					var entry = new Entry(branch.Friendly + " (" + branch.Identifier + ")", branch.Friendly);
+					var entry = new Entry(branch.Name + " (" + branch.CanonicalName + ")", branch.Name);
 					this.Branches.Add(entry);
 					this.NewFromBranches.Add(entry);
 				}
@@ -115,7 +115,7 @@ namespace WelraVex.Forms
 			if (_connection.Type == VersionControlSystem.VCS_Type.Git)
 			{
 				using var repo = await LibGit2SharpRepo.Open(_connection, progress, cancellationToken, parentWindow: parentWindow);
-				var branch = IsNewBranchCreationRequested ? repo.CreateBranch(NewBranchName, basedOn: NewFromBranchName) : SelectedBranch;
+				var branch = IsNewBranchCreationRequested ? repo.CreateBranch(NewBranchName, fromBranchName: NewFromBranchName) : SelectedBranch;
 				repo.SwitchBranch(branch);
 				return Envelope.Success();
 			}
@@ -156,7 +156,7 @@ namespace WelraVex.Forms
 			var result = Envelope.Failure("Unknown error");
 			try
 			{
-				result = await ErrorDialog.Try(() => model.LoadBranches(progressWindow, progress, cancellationToken), ErrorContext.VCS, progressWindow);
+				result = await ErrorDialog.Try(() => model.LoadBranches(progressWindow, progress, cancellationToken), ErrorContext.VCS, progressWindow, new AdditionalInformation());
 				if (!result.IsSuccessful)
 					return false;
 
@@ -173,7 +173,7 @@ namespace WelraVex.Forms
 				result = Envelope.Failure(ex);
 				if (!ex.IsRoutine())
 				{
-					foreach (var e in ex.GetAllExceptions(includeSelf: false))
+					foreach (var e in ex.GetAllExceptions(false))
 					{
 						ExceptionHandler.Log(e, "Switch");
 					}
@@ -190,7 +190,7 @@ namespace WelraVex.Forms
 				else
 					ApplicationLog.Error("SwitchFail", result.Error);
 
-				await progressWindow.Done(success: result.IsSuccessful switch
+				await progressWindow.Done(result.IsSuccessful switch
 				{
 					true => new CommitProgressForm.ProgressLog(CommitProgressForm.MessageType.Complete, "Operation successful."),
 					_ when result.IsCancellation == true => new CommitProgressForm.ProgressLog(CommitProgressForm.MessageType.Cancel, result.Error),

@@ -23,7 +23,7 @@ namespace WelraVex.VCS
             var connInfo = new ConnectionInfo(url, VCS_Type.Git, protocol);
             connInfo.EnableOAuth = enableOAuth;
 
-            if (connInfo.Protocol != ConnectionInfo.Protocol_Type.HTTP)
+            if (connInfo.Protocol != ConnectionInfo.Protocol_Type.HTTPS)
                 return new TestResponse(false, new NotImplementedException("Protocol not yet supported"));
 
             var matched = await LibGit2SharpRepo.RunAbortedClone(parentWindow, connInfo);
@@ -66,7 +66,7 @@ namespace WelraVex.VCS
 
         public static string CleanRepoPath(string url, ConnectionInfo.Protocol_Type protocol)
         {
-            if (protocol != ConnectionInfo.Protocol_Type.HTTP)
+            if (protocol != ConnectionInfo.Protocol_Type.HTTPS)
                 throw new NotImplementedException("Protocol not yet supported");
 
             url = url.Trim();
@@ -189,7 +189,7 @@ namespace WelraVex.VCS
                 if (cancellationToken.IsCancellationRequested)
                 {
                     progress.Aborted("Commit cancelled");
-                    progressOutcome = MessageType.Aborted;
+                    progressOutcome = MessageType.Cancel;
                     return;
                 }
 
@@ -217,17 +217,17 @@ namespace WelraVex.VCS
 
                     }, ErrorContext.Repository, window, troubleshootingInfo);
 
-                    perf.LogSegment("Check for changes", optionalFileCount: changedFiles.Count());
+                    perf.LogSegment("Check for changes", count: changedFiles.Count());
 
                     var (keepWindowOpen, committed, unselectedFiles) = await CommitChangesAsync(sw, perf, progress, window, troubleshootingInfo, repo, changedFiles, cancellationToken, workflowMode);
-                    var commitSuccessContext = new CommitSuccessContext(workflowMode, unselectedFiles, keepWindowOpen);
+                    CommitSuccessContext = new CommitSuccessContext(workflowMode, unselectedFiles, keepWindowOpen);
 
-                    progressOutcome = committed ? MessageType.Complete : MessageType.Informational;
+                    progressOutcome = committed ? MessageType.Complete : MessageType.Info;
                 }
             }
             catch (OperationCanceledException)
             {
-                progressOutcome ??= MessageType.Aborted;
+                progressOutcome ??= MessageType.Cancel;
 
                 throw;
             }
@@ -262,7 +262,7 @@ namespace WelraVex.VCS
                 var (logMessage, selectedFiles, escaped) = await GetLogMessage(_dbCtx, changedFiles, null, currentWorkflowMode);
                 sw.Restart();
 
-                perf.LogSegment("Get message", optionalFileCount: changedFiles.Count);
+                perf.LogSegment("Get message", count: changedFiles.Count);
                 cancellationToken.ThrowIfCancellationRequested();
 
                 await ErrorDialog.Try(async () =>
@@ -285,7 +285,7 @@ namespace WelraVex.VCS
 
                 }, ErrorContext.VCS, window, troubleshootingInfo).RunOnBackgroundThread();
 
-                perf.LogSegment("Write", optionalFileCount: selectedFiles.Count);
+                perf.LogSegment("Write", count: selectedFiles.Count);
                 cancellationToken.ThrowIfCancellationRequested();
                 progress.Report("Commit successful", MessageType.Complete);
                 ApplicationLog.Info("CommitSuccess", LogPropertyFactory.CommitSummary(selectedFiles, sw.Elapsed));

@@ -39,7 +39,7 @@ ORDER BY ic.key_ordinal";
 
         var sql = string.Format(templateCachedQuery, safeDbIdentifier, safeSchema, safeTable, safeDbLiteral);
 
-        var ds = dbCtx.ExecuteSqlAgainstServer(sql, isCachedQuery: true);
+        var ds = dbCtx.ExecuteSqlAgainstServer(sql, databaseAccessRequired: true);
 
         var cols = new List<string>(ds.Tables.Count > 0 ? ds.Tables[0].Rows.Count : 0);
         if (ds.Tables.Count > 0)
@@ -83,7 +83,7 @@ WHERE p.object_id = OBJECT_ID(QUOTENAME('{3}') + '.' + QUOTENAME('{1}') + '.' + 
 
         var sql = string.Format(templateCachedQuery, safeDbIdentifier, safeSchema, safeTable, safeDbLiteral);
 
-        var ds = dbCtx.ExecuteSqlAgainstServer(sql, isCachedQuery: true);
+        var ds = dbCtx.ExecuteSqlAgainstServer(sql, databaseAccessRequired: true);
 
         if (ds.Tables.Count == 0 || ds.Tables[0].Rows.Count == 0)
         {

@@ -3,6 +3,7 @@ using WelraVex;
 using WelraVex.Extensions;
 using WelraVex.Licensing;
 using WelraVex.Logging;
+using WelraVex.Utils;
 using System.Diagnostics;
 using System.Windows.Forms;
 

@@ -6,7 +6,7 @@ using System.Linq;
 using System.Security.Cryptography;
 using System.Text;
 using WelraVex.Database;
-using WelraVex.Database.DBObject;
+using static WelraVex.Database.DBObject;
 
 namespace WelraVex.Utils
 {

@@ -12,7 +12,6 @@ using WelraVex.Database;
 using WelraVex.Extensions;
 using WelraVex.VCS;
 using WelraVex.Logging;
-using Dac;
 using SchemaModel = Microsoft.SqlServer.Dac.Model;
 using MSBuild.Sdk.SqlProj.DacpacTool;
 using WelraVex.Utils.Dac;
@@ -80,7 +79,7 @@ namespace WelraVex.Utils
 
 						case VersionControlSystem.VCS_Type.Git:
 							{
-								var historyResult = await HistoryForm.GetRevision(connection, HistoryFormModel.ContextType.Item, parentWindow, progress, cancellationToken, startCommit, datum);
+								var historyResult = await HistoryForm.GetRevision(connection, HistoryFormModel.ContextType.Item, parentWindow, progress, cancellationToken, startCommit, new[] { datum });
 								if (!historyResult.IsSuccessful)
 									return null;
 
@@ -90,7 +89,7 @@ namespace WelraVex.Utils
 
 						case VersionControlSystem.VCS_Type.Subversion:
 							{
-								var historyResult = await HistoryForm.GetRevision(connection, HistoryFormModel.ContextType.Item, parentWindow, progress, cancellationToken, startCommit, datum);
+								var historyResult = await HistoryForm.GetRevision(connection, HistoryFormModel.ContextType.Item, parentWindow, progress, cancellationToken, startCommit, new[] { datum });
 								if (!historyResult.IsSuccessful)
 									return null;
 
@@ -100,7 +99,7 @@ namespace WelraVex.Utils
 
 						case VersionControlSystem.VCS_Type.TFS:
 							{
-								var historyResult = await HistoryForm.GetRevision(connection, HistoryFormModel.ContextType.Item, parentWindow, progress, cancellationToken, startCommit, datum);
+								var historyResult = await HistoryForm.GetRevision(connection, HistoryFormModel.ContextType.Item, parentWindow, progress, cancellationToken, startCommit, new[] { datum });
 								if (!historyResult.IsSuccessful)
 									return null;
 
@@ -123,7 +122,7 @@ namespace WelraVex.Utils
 						throw new OperationAbortedException(MessageType.Info, "Scripts are identical.  Nothing to undo.");
 					}
 
-					if (datum.DataObjectType != Framework.ObjectContextMenuGroup.DataProcedure && Settings.CurrentSettings.UndoQuick)
+					if (datum.DataObjectType != Framework.ObjectContextMenuGroup.Procedure && Settings.CurrentSettings.UndoQuick)
 					{
 						return scriptFromRepo;
 					}

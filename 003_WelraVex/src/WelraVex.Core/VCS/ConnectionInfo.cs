@@ -544,6 +544,12 @@ namespace WelraVex.VCS
         public Author Author { get; set; }
 
         /// <summary>
+        /// Who this connection signs in as, for logs: the OAuth account, else the author's name, else "(none)".
+        /// </summary>
+        [XmlIgnore]
+        internal string UsernameLabel => !string.IsNullOrEmpty(OAuthAccount) ? OAuthAccount : !string.IsNullOrEmpty(Author?.Name) ? Author.Name : "(none)";
+
+        /// <summary>
         /// Use alternative folder names (inconsistent from what version control uses for pathnames). Helpful when calling out to custom extensions before the commit.
         /// </summary>
         public bool PathPluralizeFolderName { get; set; }
@@ -903,15 +909,15 @@ namespace WelraVex.VCS
 
             if (type == Framework.ObjectContextMenuGroup.Job)
                 return "Jobs";
-            if (type == Framework.ObjectContextMenuGroup.SecurityUser)
+            if (type == Framework.ObjectContextMenuGroup.User)
                 return Path.Combine("Security", "Users");
-            if (type == Framework.ObjectContextMenuGroup.SecurityRole)
+            if (type == Framework.ObjectContextMenuGroup.Role)
                 return Path.Combine("Security", "Roles");
-            if (type == Framework.ObjectContextMenuGroup.SecuritySchema)
+            if (type == Framework.ObjectContextMenuGroup.Schema)
                 return Path.Combine("Security", "Schemas");
             if (type == Framework.ObjectContextMenuGroup.SecurityPolicy)
                 return SecurityPoliciesTopLevelFolder ? "Security Policies" : Path.Combine("Security", "Policies");
-            if (type == Framework.ObjectContextMenuGroup.StaticData)
+            if (type == Framework.ObjectContextMenuGroup.TableData)
                 return string.IsNullOrWhiteSpace(StaticDataFolderName) ? "Data" : StaticDataFolderName;
 
             if (PathTypesFolder
@@ -927,16 +933,16 @@ namespace WelraVex.VCS
                 folder = Framework.ObjectContextMenuGroup.UserDefinedDataType.ToString();
 
             if (PathCombineFunctions
-                && (type == Framework.ObjectContextMenuGroup.TableValuedFunction
+                && (type == Framework.ObjectContextMenuGroup.TableFunction
                     || type == Framework.ObjectContextMenuGroup.ScalarFunction
-                    || type == Framework.ObjectContextMenuGroup.InlineTableValuedFunction))
+                    || type == Framework.ObjectContextMenuGroup.InlineTableFunction))
                 folder = "Function";
 
             if (type == Framework.ObjectContextMenuGroup.Procedure && PathVariantFolderNameForProcedures)
                 folder = "Stored Procedure";
-            if (type == Framework.ObjectContextMenuGroup.ClrAssembly && PathVariantFolderNameForAssemblies)
+            if (type == Framework.ObjectContextMenuGroup.SqlAssembly && PathVariantFolderNameForAssemblies)
                 folder = "Assembly";
-            if (type == Framework.ObjectContextMenuGroup.DatabaseDdlTrigger && PathVariantFolderNameForDdlTriggers)
+            if (type == Framework.ObjectContextMenuGroup.DdlTrigger && PathVariantFolderNameForDdlTriggers)
                 folder = "Database Trigger";
 
             if (PathPluralizeFolderName)
@@ -1018,15 +1024,15 @@ namespace WelraVex.VCS
         private IEnumerable<string> GetDataPathComponents(DBObject datum, VersionControlSystem.CommitContext_Type context)
         {
             // If the depth of the commit encompasses the database name
-            if ((int)context >= (int)VersionControlSystem.CommitContext_Type.DatabaseLevel)
+            if ((int)context >= (int)VersionControlSystem.CommitContext_Type.Database)
             {
                 yield return RelPath_DatabaseLevel;
 
                 // if the depth of this database object includes the "folder" for it
-                if ((int)context >= (int)VersionControlSystem.CommitContext_Type.ObjectType)
+                if ((int)context >= (int)VersionControlSystem.CommitContext_Type.Type)
                 {
                     // data files (i.e. data inserts) are placed in the static data folder
-                    if (datum.DataObjectType == Framework.ObjectContextMenuGroup.StaticData)
+                    if (datum.DataObjectType == Framework.ObjectContextMenuGroup.TableData)
                     {
                         string staticDataFolder = GetObjectTypeOutputFolderName(datum.DataObjectType);
                         if (!string.IsNullOrEmpty(staticDataFolder))
@@ -1053,9 +1059,9 @@ namespace WelraVex.VCS
             }
 
             // Add the actual file name
-            if ((int)context >= (int)VersionControlSystem.CommitContext_Type.Object)
+            if ((int)context >= (int)VersionControlSystem.CommitContext_Type.Item)
             {
-                var objName = datum.DataObjectType == Framework.ObjectContextMenuGroup.SecurityUser 
+                var objName = datum.DataObjectType == Framework.ObjectContextMenuGroup.User 
                     ? datum.Name?.Replace('\\', '_') 
                     : datum.Name;
 
@@ -1086,7 +1092,7 @@ namespace WelraVex.VCS
                     return;
                 }
 
-                if (this.ScheduledCommitDays.Count == 0)
+                if ((this.ScheduledCommitDays?.Count ?? 0) == 0)
                 {
                     this.NextScheduledCommitTime = null;
                     return;
@@ -1137,12 +1143,22 @@ namespace WelraVex.VCS
 
             var now = (getNow ?? (() => DateTime.Now))();
 
-            if (NextScheduledCommitTime != null && now >= NextScheduledCommitTime.Value)
+            // First check after scheduling was set up: give it its first run time
+            if (NextScheduledCommitTime == null)
+            {
+                SetNextScheduledCommitTime();
+                return false;
+            }
+
+            if (now >= NextScheduledCommitTime.Value)
             {
                 if (RunMissedScheduledCommits)
                     return true;
-                else // If a commit was missed by 10 minutes or more, just wait til it's time to run next
-                    return ((now - NextScheduledCommitTime.Value).TotalMinutes <= 10);
+                else if ((now - NextScheduledCommitTime.Value).TotalMinutes <= 10)
+                    return true;
+
+                // If a commit was missed by 10 minutes or more, just wait til it's time to run next
+                SetNextScheduledCommitTime();
             }
             return false;
         }

@@ -10,8 +10,44 @@ using WelraVex.Extensions;
 
 namespace WelraVex.VCS
 {
-    internal static class TfvcAuthUtilities
+    internal static class TFVC
     {
+        /// <summary>
+        /// An authenticated TFVC client for the collection: saved PAT, then integrated Windows sign-in, then (interactive only)
+        /// OAuth sign-in, then a PAT prompt.
+        /// </summary>
+        public static async Task<TfvcHttpClient> GetTfvcClientAsync(Uri orgUri, System.Windows.Forms.IWin32Window owner, System.Threading.CancellationToken token, ConnectionInfo connection, bool interactive)
+        {
+            var client = await TryGetClientWithSavedPatAsync(orgUri, token);
+            if (client != null)
+                return client;
+
+            try
+            {
+                return await TryGetClientWithIntegratedAuthAsync(orgUri, token);
+            }
+            catch (Exception ex) when (!(ex is OperationCanceledException))
+            {
+                ExceptionHandler.Log(ex, "tfvc-auth-integrated", null, false);
+            }
+
+            if (!interactive)
+                throw new InvalidOperationException("Azure DevOps / TFS sign-in required.");
+
+            try
+            {
+                return await GetClientWithOAuthAsync(orgUri, owner, token, connection);
+            }
+            catch (Exception ex) when (!(ex is OperationCanceledException))
+            {
+                ExceptionHandler.Log(ex, "tfvc-auth-oauth", null, false);
+            }
+
+            var pat = await GetPatAsync(orgUri, owner);
+            client = await TryConnectWithCredentialsAsync(orgUri, string.Empty, pat.ToSecureString(), token);
+            return client ?? throw new UnauthorizedAccessException("Unable to sign in to Azure DevOps / TFS.");
+        }
+
         public static async Task<TfvcHttpClient> TryGetClientWithIntegratedAuthAsync(System.Uri orgUri, System.Threading.CancellationToken cancellationToken)
         {
             var requestSettings = new VssClientHttpRequestSettings
@@ -127,8 +163,7 @@ namespace WelraVex.VCS
                 // 1) Let GCM give us the VSTS token (fills username)
                 var cred = await gcm.GetCredentialsAsync(
                     uri: testUri,
-                    username: connectionInfo?.OAuthAccount,
-                    allowInteractive: true);
+                    oauthAccount: connectionInfo?.OAuthAccount);
 
                 // 2) Persist username back into ConnectionInfo
                 if (connectionInfo != null)

@@ -101,7 +101,8 @@ namespace WelraVex.VCS
             catch { return false; }
 
             TfsUrlParser.RepositoryDescription desc;
-            try { desc = new TfsUrlParser.RepositoryDescription(urlForParse); }
+            // RepositoryDescription reads Git repository URLs only ("…/{project}/_git/{repo}"): give it the TFVC project URL in that form.
+            try { desc = new TfsUrlParser.RepositoryDescription(new System.Uri(urlForParse.AbsoluteUri.TrimEnd('/') + "/_git/" + urlForParse.Segments.Last().Trim('/'))); }
             catch { return false; }
 
             if (desc.CollectionUrl == null || string.IsNullOrWhiteSpace(desc.ProjectName))

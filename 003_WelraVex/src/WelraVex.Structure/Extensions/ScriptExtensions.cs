@@ -21,7 +21,7 @@ using static WelraVex.Forms.CommitProgressForm;
 using Microsoft.SqlServer.Management.SqlParser.SqlCodeDom;
 using Microsoft.SqlServer.Management.SqlParser.Parser;
 using Microsoft.SqlServer.TransactSql.ScriptDom;
-using ObjectContextMenuGroup = Framework.ObjectContextMenuGroup;
+using ObjectContextMenuGroup = WelraVex.Framework.ObjectContextMenuGroup;
 
 namespace WelraVex.Extensions
 {
@@ -106,7 +106,7 @@ namespace WelraVex.Extensions
                 .RemoveSetQuotedIdentifierOn()
                 .Apply(lines =>
                 {
-                    return includeBatchSeparators || type == ObjectContextMenuGroup.TableDefault
+                    return includeBatchSeparators || type == ObjectContextMenuGroup.Table
                         ? lines
                         : lines.RemoveGoLines();
                 })
@@ -165,11 +165,11 @@ namespace WelraVex.Extensions
                                 try
                                 {
                                     if (Settings.CurrentSettings.ScriptInBulk
-                                        && new[] { ObjectContextMenuGroup.Procedure, ObjectContextMenuGroup.View, ObjectContextMenuGroup.Trigger, ObjectContextMenuGroup.ScalarFunction, ObjectContextMenuGroup.TableFunction, ObjectContextMenuGroup.TableDefault }.Contains(datum.DataObjectType))
+                                        && new[] { ObjectContextMenuGroup.Procedure, ObjectContextMenuGroup.View, ObjectContextMenuGroup.Trigger, ObjectContextMenuGroup.ScalarFunction, ObjectContextMenuGroup.TableFunction, ObjectContextMenuGroup.Table }.Contains(datum.DataObjectType))
                                     {
                                         if (!scriptedByBulk.ContainsKey(datum.DataObjectType) || scriptedByBulk[datum.DataObjectType] == null)
                                         {
-                                            scriptedByBulk[datum.DataObjectType] = datum.DataObjectType == ObjectContextMenuGroup.TableDefault
+                                            scriptedByBulk[datum.DataObjectType] = datum.DataObjectType == ObjectContextMenuGroup.Table
                                                   ? objOperations.ScriptBulkTables(data.Select(x => x.Sig), progress, out var unreadable, includeBatchSeparators)
                                                   : objOperations.ScriptBulkNonSMO(data.Select(x => x.Sig), datum.DataObjectType, progress, out unreadable);
                                             HandleBulkErrors($"{datum.DataObjectType} Bulk", data, unreadable);
@@ -311,10 +311,10 @@ namespace WelraVex.Extensions
             using (var smo = new SMOOperations(data[0].ConnectionString, data[0].Server, data[0].Database, new CancellationTokenSource().Token))
             {
                 var stopwatch = Stopwatch.StartNew();
-                foreach (ObjectContextMenuGroup type in new[] { ObjectContextMenuGroup.Procedure, ObjectContextMenuGroup.View, ObjectContextMenuGroup.Trigger, ObjectContextMenuGroup.ScalarFunction, ObjectContextMenuGroup.TableFunction, ObjectContextMenuGroup.TableDefault })
+                foreach (ObjectContextMenuGroup type in new[] { ObjectContextMenuGroup.Procedure, ObjectContextMenuGroup.View, ObjectContextMenuGroup.Trigger, ObjectContextMenuGroup.ScalarFunction, ObjectContextMenuGroup.TableFunction, ObjectContextMenuGroup.Table })
                 {
                     ApplicationLog.Trace("ScriptBulkStart", type.ToString());
-                    Dictionary<string, string> scripts = type == ObjectContextMenuGroup.TableDefault
+                    Dictionary<string, string> scripts = type == ObjectContextMenuGroup.Table
                         ? smo.ScriptBulkTables(data.Select(x => x.Sig), null, out _, true)
                         : smo.ScriptBulkNonSMO(data.Select(x => x.Sig), type, null, out _);
                     SMOOperations.ReportAnyDiscrepancies(data, type, scripts);
@@ -364,7 +364,8 @@ namespace WelraVex.Extensions
 
             StringBuilder sb = new StringBuilder();
             bool seenCreate = false;
-            foreach (var token in result.Script.Tokens)
+            var tokens = result.Script.Tokens.ToList();
+            foreach (var token in tokens)
             {
                 if (!token.IsSignificant)
                 {
@@ -396,7 +397,8 @@ namespace WelraVex.Extensions
                             break;
                     }
                 }
-                else if (token.Type == "TOKEN_ALTER")
+                else if (token.Type == "TOKEN_ALTER"
+                    && new[] { "TOKEN_PROCEDURE", "TOKEN_VIEW", "TOKEN_FUNCTION", "TOKEN_TRIGGER" }.Contains(tokens.Skip(tokens.IndexOf(token) + 1).FirstOrDefault(t => t.IsSignificant)?.Type))
                 {
                     sb.Append($"CREATE OR ALTER");
                     continue;
@@ -435,7 +437,7 @@ namespace WelraVex.Extensions
                 return sqlScript;
             try
             {
-                var output = Undo.AddBatchTerminators(sqlScript, Microsoft.SqlServer.Dac.Model.SqlServerVersion.Sql160);
+                var output = Undo.AddBatchTerminators(sqlScript, Microsoft.SqlServer.Dac.Model.SqlServerVersion.Sql150);
                 if (output != null)
                 {
                     return output;

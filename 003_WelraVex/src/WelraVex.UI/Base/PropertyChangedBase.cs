@@ -15,7 +15,98 @@ namespace WelraVex.Utils
         protected void OnPropertyChanged(string propertyName)
         {
             PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(propertyName));
+            RaiseChangedEvents(propertyName);
         }
+
+        #region Mono: "<Property>Changed" events for data bindings
+
+        // Mono's WinForms bindings (control.DataBindings) ignore INotifyPropertyChanged and follow only "<Property>Changed" events.
+        // Under mono, every property of a PropertyChangedBase is given such an event (through the TypeDescriptor), raised with PropertyChanged.
+        static PropertyChangedBase()
+        {
+            if (Type.GetType("Mono.Runtime") != null)
+                TypeDescriptor.AddProvider(new ChangedEventsProvider(TypeDescriptor.GetProvider(typeof(PropertyChangedBase))), typeof(PropertyChangedBase));
+        }
+
+        private readonly Dictionary<string, EventHandler> _changedEventHandlers = new Dictionary<string, EventHandler>();
+
+        private void RaiseChangedEvents(string propertyName)
+        {
+            if (_changedEventHandlers.Count == 0)
+                return;
+            if (propertyName == null)
+            {
+                foreach (var handler in new List<EventHandler>(_changedEventHandlers.Values))
+                    handler?.Invoke(this, EventArgs.Empty);
+            }
+            else if (_changedEventHandlers.TryGetValue(propertyName, out var handler))
+            {
+                handler?.Invoke(this, EventArgs.Empty);
+            }
+        }
+
+        private class ChangedEventsProvider : TypeDescriptionProvider
+        {
+            public ChangedEventsProvider(TypeDescriptionProvider parent) : base(parent) { }
+
+            public override ICustomTypeDescriptor GetTypeDescriptor(Type objectType, object instance)
+                => new ChangedEventsTypeDescriptor(base.GetTypeDescriptor(objectType, instance), objectType);
+        }
+
+        private class ChangedEventsTypeDescriptor : CustomTypeDescriptor
+        {
+            private readonly Type _componentType;
+
+            public ChangedEventsTypeDescriptor(ICustomTypeDescriptor parent, Type componentType) : base(parent)
+            {
+                _componentType = componentType;
+            }
+
+            public override EventDescriptorCollection GetEvents() => GetEvents(null);
+
+            public override EventDescriptorCollection GetEvents(Attribute[] attributes)
+            {
+                var events = new List<EventDescriptor>();
+                foreach (EventDescriptor e in base.GetEvents(attributes))
+                    events.Add(e);
+                foreach (PropertyDescriptor property in GetProperties())
+                    if (events.TrueForAll(e => e.Name != property.Name + "Changed"))
+                        events.Add(new ChangedEventDescriptor(_componentType, property.Name));
+                return new EventDescriptorCollection(events.ToArray(), true);
+            }
+        }
+
+        private class ChangedEventDescriptor : EventDescriptor
+        {
+            private readonly Type _componentType;
+            private readonly string _propertyName;
+
+            public ChangedEventDescriptor(Type componentType, string propertyName) : base(propertyName + "Changed", null)
+            {
+                _componentType = componentType;
+                _propertyName = propertyName;
+            }
+
+            public override Type ComponentType => _componentType;
+            public override Type EventType => typeof(EventHandler);
+            public override bool IsMulticast => true;
+
+            public override void AddEventHandler(object component, Delegate value)
+            {
+                var handlers = ((PropertyChangedBase)component)._changedEventHandlers;
+                handlers.TryGetValue(_propertyName, out var current);
+                handlers[_propertyName] = (EventHandler)Delegate.Combine(current, value);
+            }
+
+            public override void RemoveEventHandler(object component, Delegate value)
+            {
+                var handlers = ((PropertyChangedBase)component)._changedEventHandlers;
+                handlers.TryGetValue(_propertyName, out var current);
+                handlers[_propertyName] = (EventHandler)Delegate.Remove(current, value);
+            }
+        }
+
+        #endregion
 
         protected void NotifyAllPropertiesChanged()
         {

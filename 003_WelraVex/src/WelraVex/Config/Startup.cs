@@ -19,11 +19,14 @@ namespace WelraVex.Config
         {
             void PrepExceptionHandlers()
             {
+                // WPF's Application is named in its own method, so that where WPF is missing (mono) the failure comes inside this try.
+                [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+                void HookDispatcherUnhandledException() => System.Windows.Application.Current.DispatcherUnhandledException += Current_DispatcherUnhandledException;
                 try
                 {
-                    System.Windows.Application.Current.DispatcherUnhandledException += Current_DispatcherUnhandledException;
                     AppDomain.CurrentDomain.UnhandledException += CurrentDomain_UnhandledException;
                     System.Windows.Forms.Application.ThreadException += Application_ThreadException;
+                    HookDispatcherUnhandledException();
                 }
                 catch (Exception ex)
                 {

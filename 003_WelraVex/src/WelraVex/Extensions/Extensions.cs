@@ -184,7 +184,7 @@ namespace WelraVex.Extensions
 		}
 
 		public delegate void InvokeIfRequiredWindowDelegate(Form window);
-		public static void InvokeIfRequired(this IWin32Window window, InvokeIfRequiredWindowDelegate execIfSuccessful, Action execIfNotSuccessful)
+		public static void InvokeIfRequired(this IWin32Window window, InvokeIfRequiredWindowDelegate execIfSuccessful, Action execIfNotSuccessful = null)
 		{
 			if (window is not (Form form))
 			{
@@ -253,7 +253,7 @@ namespace WelraVex.Extensions
 			if (customParent != null)
 				return form.ShowDialogWithInvokeIfNecessary(customParent);
 
-			return form.ShowDialog(Common.SsmsWindowHandle);
+			return form.ShowDialog(Utils.Common.SsmsWindowHandle);
 		}
 
 		public static async Task<DialogResult> ShowDialogWithoutBlockingUIThread(this Form form, Form customParent)
@@ -400,6 +400,13 @@ namespace WelraVex.Extensions
 		{
 			if (progress != null)
 				progress.Report(message, MessageType.Info, id);
+		}
+
+		/// <summary>Reports that the operation was given up (e.g. cancelled before it began).</summary>
+		public static void Aborted(this IProgress<ProgressLog> progress, string message, string id = null)
+		{
+			if (progress != null)
+				progress.Report(message, MessageType.Cancel, id);
 		}
 
 		public static void Report(this IProgress<ProgressLog> progress, string message, MessageType type, string id = null)
@@ -566,6 +573,15 @@ namespace WelraVex.Extensions
 				   || (ex.GetInnermostException()?.GetType()?.Name == "SvnOperationCanceledException"
 					   && ex.GetInnermostException().IsSvnOperationCancelled());
 		}
+
+		/// <summary>Whether a Subversion operation stopped because the user cancelled it.</summary>
+		public static bool IsSvnOperationCancelled(this Exception ex)
+		{
+			return ex.GetAllExceptions().Any(e => e.GetType().Name == "SvnOperationCanceledException");
+		}
+
+		/// <summary>Whether the URN belongs to SQL Server Agent (the jobs) rather than to a database.</summary>
+		public static bool IsSqlJob(this Microsoft.SqlServer.Management.Sdk.Sfc.Urn urn) => Utils.Common.IsSqlJob(urn);
 
 		public static bool IsRoutine(this Exception ex)
 		{

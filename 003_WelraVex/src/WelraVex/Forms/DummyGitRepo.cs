@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using LibGit2Sharp;
+using WelraVex.Utils;
 
 namespace WelraVex.Forms
 {

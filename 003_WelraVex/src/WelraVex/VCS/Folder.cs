@@ -118,7 +118,7 @@ namespace WelraVex.VCS
 
             var (isConsistent, isComplete, withWarning, remainderChanges) = await commitChangedFiles(sw, perf, progress, window, troubleshootingInfo, changedFiles, completeWithWarning, cancellationToken, workflowMode);
 
-            var commitSuccessContext = new CommitSuccessContext
+            CommitSuccessContext = new CommitSuccessContext
             {
                 IsConsistent = isConsistent,
                 IsComplete = isComplete,
@@ -126,6 +126,8 @@ namespace WelraVex.VCS
                 RemainderChangesCount = remainderChanges.Count,
             };
 
+            (progress as CommitProgress)?.Finished(isComplete, this);
+            await InvokeOnGitCommitCompleted();
             return;
 
             async Task<(bool isConsistent, bool isComplete, bool withWarning, List<VCSFile> remainderChanges)> commitChangedFiles(Stopwatch sw, TimedLogOperation perf, IProgress<ProgressLog> progress, IWin32Window window, AdditionalInformation troubleshootingInfo, List<VCSFile> changedFiles, bool completeWithWarning, CancellationToken cancellationToken, CommitWorkflowMode currentWorkflowMode)
@@ -182,11 +184,12 @@ namespace WelraVex.VCS
             async Task<(IProgress<ProgressLog>, CancellationToken, IWin32Window)> userProgressFormWrapper()
             {
                 var (_progress, _cancellationToken) = await UserProgressForm.ShowFormAsyncWrapper(nameof(CommitAsync));
+                SetCommitProgress(_progress, _cancellationToken);
                 return (_progress, _cancellationToken, new ControlWrapper(ActiveForm));
             }
         }
 
-        private async Task<bool> RunPostCommitCommandAsync(IProgress<ProgressLog> progress, string message, CancellationToken cancellationToken)
+        internal async Task<bool> RunPostCommitCommandAsync(IProgress<ProgressLog> progress, string message, CancellationToken cancellationToken)
         {
             if (string.IsNullOrEmpty(_connectionInfo.ExecuteAfterCommit))
             {
@@ -270,7 +273,7 @@ namespace WelraVex.VCS
         {
             using var sp = new SteadyProgress(progress, cancellationToken);
 
-            using (var throbber = sp.GetConstantThrobber(new ProgressLog(MessageType.Reading, "Reading files... {0}", logMessage: null)))
+            using (var throbber = sp.GetConstantThrobber(new ProgressLog(MessageType.Reading, "Reading files... {0}", null)))
             {
                 //create vcsfile objects with known info
                 var files = new List<VCSFile>(data.Select(x => new VCSFile(_connectionInfo, x, _workingDirectoryPath)));

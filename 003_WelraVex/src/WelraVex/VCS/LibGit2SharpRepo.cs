@@ -1,4 +1,5 @@
 using Alphaleonis.Win32.Filesystem;
+using LibGit2Sharp;
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
@@ -16,7 +17,6 @@ using System.Windows.Forms;
 using WelraVex.Database;
 using WelraVex.Extensions;
 using WelraVex.Forms;
-using WelraVex.Structures;
 using WelraVex.Utils;
 using Repository = LibGit2Sharp.Repository;
 using RepositoryOptions = LibGit2Sharp.RepositoryOptions;
@@ -268,31 +268,34 @@ namespace WelraVex.VCS
                     {
                         IsBare = true,
                         Checkout = false,
-                        CredentialsProvider = GetGitCredentialProvider(parentWindow, connInfo, out RegisterLoginSuccess),
-                        BranchName = string.IsNullOrEmpty(connInfo.Branch) ? null : connInfo.Branch,
-                        OnTransferProgress = (LibGit2Sharp.TransferProgress p) =>
+                        FetchOptions =
                         {
-                            sp.Progress($"{p.ReceivedBytes} bytes received ({p.ReceivedObjects}/{p.TotalObjects} objects)", "4F0D8B03-2DAD-4EBD-9C1D-1AFB8176B3AE");
-                            return !cancellationToken.IsCancellationRequested;
-                        },
-                        OnProgress = (serverProgressOutput) =>
-                        {
-                            string longestOutput = serverProgressOutput.Split('\r').Aggregate((string max, string cur) => max.Length > cur.Length ? max : cur);
-                            if (!string.IsNullOrWhiteSpace(longestOutput))
+                            CredentialsProvider = GetGitCredentialProvider(parentWindow, connInfo, out RegisterLoginSuccess),
+                            OnTransferProgress = (LibGit2Sharp.TransferProgress p) =>
                             {
-                                sp.Report(longestOutput, CommitProgressForm.MessageType.Progress);
-                            }
-                            return !cancellationToken.IsCancellationRequested;
+                                sp.Progress($"{p.ReceivedBytes} bytes received ({p.ReceivedObjects}/{p.TotalObjects} objects)", "4F0D8B03-2DAD-4EBD-9C1D-1AFB8176B3AE");
+                                return !cancellationToken.IsCancellationRequested;
+                            },
+                            OnProgress = (serverProgressOutput) =>
+                            {
+                                string longestOutput = serverProgressOutput.Split('\r').Aggregate((string max, string cur) => max.Length > cur.Length ? max : cur);
+                                if (!string.IsNullOrWhiteSpace(longestOutput))
+                                {
+                                    sp.Report(longestOutput, CommitProgressForm.MessageType.Progress);
+                                }
+                                return !cancellationToken.IsCancellationRequested;
+                            },
+                            RepositoryOperationCompleted = (context) =>
+                            {
+                                sp.Info("Clone complete");
+                            },
                         },
-                        RepositoryOperationCompleted = (context) =>
-                        {
-                            sp.Info("Clone complete");
-                        },
+                        BranchName = string.IsNullOrEmpty(connInfo.Branch) ? null : connInfo.Branch,
                         RecurseSubmodules = false
                     };
                     await Task.Run(() => Repository.Clone(connInfo.VersionControlUrl, connInfo.GetCheckoutPath(), options), cancellationToken);
                     RegisterLoginSuccess();
-                    await PerformanceLogger.Response("GIT_CLONE", stopWatch, new List<string> { connInfo.Database, connInfo.VersionControlUrl, connInfo.Branch, connInfo.VCSType.ToString(), connInfo.UsernameLabel });
+                    await PerformanceLogger.Response("GIT_CLONE", stopWatch, new List<string> { connInfo.Database, connInfo.VersionControlUrl, connInfo.Branch, connInfo.Type.ToString(), connInfo.UsernameLabel });
                 }
                 cancellationToken.ThrowIfCancellationRequested();
             }
@@ -302,7 +305,7 @@ namespace WelraVex.VCS
                 bool isTruncated = e.Message.EndsWith("failed with error code 2147747538");
                 // Clone failed, delete directory and try again
                 connInfo.DeleteCheckoutDirectory();
-                await PerformanceLogger.Error("GIT_CLONE", stopWatch, e, null, new List<string> { connInfo.Database, connInfo.VersionControlUrl, connInfo.Branch, connInfo.VCSType.ToString(), connInfo.UsernameLabel });
+                await PerformanceLogger.Error("GIT_CLONE", stopWatch, e, null, new List<string> { connInfo.Database, connInfo.VersionControlUrl, connInfo.Branch, connInfo.Type.ToString(), connInfo.UsernameLabel });
                 cancellationToken.ThrowIfCancellationRequested();
                 if (isTruncated && retriesRemaining > 0)
                 {
@@ -426,7 +429,7 @@ namespace WelraVex.VCS
             if (string.IsNullOrEmpty(connInfo.Branch))
             {
                 connInfo.Branch = GetHeadBranchOrThrow(repo).FriendlyName;
-                connInfo.Save(saveRawState: true);
+                connInfo.Save(includeAuthor: false);
             }
         }
 
@@ -673,7 +676,7 @@ namespace WelraVex.VCS
                 {
                     _repo?.Dispose();
                     Task.Run(() => { DeleteTemporaryPaths(_indexPath, _wdPath); })
-                        .FireAndForget("LibGit2SharpRepo Dispose", includeInMetric: false);
+                        .FireAndForget("LibGit2SharpRepo Dispose");
                 }
                 disposedValue = true;
             }
@@ -775,7 +778,7 @@ namespace WelraVex.VCS
                     // Update local reference to the localBranch
                     _repo.Refs.UpdateTarget("HEAD", localBranch.CanonicalName);
                     _connInfo.Branch = localBranch.FriendlyName;
-                    _connInfo.Save(saveRawState: true);
+                    _connInfo.Save(includeAuthor: false);
                 }
             }
         }
@@ -1717,17 +1720,20 @@ namespace WelraVex.VCS
                     {
                         IsBare = true,
                         Checkout = false,
-                        CredentialsProvider = GetGitCredentialProvider(parentWindow, connInfo, out Action RegisterLoginSuccess),
+                        FetchOptions =
+                        {
+                            CredentialsProvider = GetGitCredentialProvider(parentWindow, connInfo, out Action RegisterLoginSuccess),
+                            OnTransferProgress = progress =>
+                            {
+                                return false;
+                            },
+                            OnProgress = serverProgressOutput =>
+                            {
+                                return !(serverProgressOutput?.Contains("%") ?? false);
+                            },
+                            CertificateCheck = CertificateChecker.LibGit2SharpHandler
+                        },
                         BranchName = string.IsNullOrEmpty(connInfo.Branch) ? null : connInfo.Branch,
-                        OnTransferProgress = progress =>
-                        {
-                            return false;
-                        },
-                        OnProgress = serverProgressOutput =>
-                        {
-                            return !(serverProgressOutput?.Contains("%") ?? false);
-                        },
-                        CertificateCheck = CertificateChecker.LibGit2SharpHandler
                     };
 
                     try

@@ -42,9 +42,15 @@ namespace WelraVex.Utils
             }, context, window, info);
         }
 
+        private static int _showing;
+
+        /// <summary>True while an error dialog is open (on any thread).</summary>
+        internal static bool IsShowing => Volatile.Read(ref _showing) > 0;
+
         [System.Runtime.ExceptionServices.HandleProcessCorruptedStateExceptions]
         public static DialogResult ShowDialog(State state)
         {
+            Interlocked.Increment(ref _showing);
             try
             {
                 return ShowDialog_Exec(state);
@@ -53,6 +59,10 @@ namespace WelraVex.Utils
             {
                 ExceptionHandler.Log(ex, "ErrorDialog.ShowDialog");
                 return Common.ShowErrorMessageBox(state.ErrorMessage);
+            }
+            finally
+            {
+                Interlocked.Decrement(ref _showing);
             }
         }
 
@@ -142,7 +152,7 @@ namespace WelraVex.Utils
                     }
                     catch (Exception ex)
                     {
-                        ExceptionHandler.Log(ex, "ExpandButtonClicked", logOnly: true);
+                        ExceptionHandler.Log(ex, "ExpandButtonClicked", alertUser: false);
                     }
                 };
 
@@ -158,7 +168,7 @@ namespace WelraVex.Utils
                     }
                     catch (Exception ex)
                     {
-                        ExceptionHandler.Log(ex, "Timer", logOnly: true);
+                        ExceptionHandler.Log(ex, "Timer", alertUser: false);
                     }
                 };
 

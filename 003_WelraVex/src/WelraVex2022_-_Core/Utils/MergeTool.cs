@@ -88,7 +88,7 @@ namespace WelraVex.Utils
                     "Merge Tool Configuration Needed", MessageBoxButtons.YesNo, MessageBoxIcon.Exclamation) == DialogResult.Yes)
                 {
                     ApplicationLog.Trace("MergeToolPromptYes");
-                    new GlobalSettingsForm(1).ShowDialogWithinSsms(parentWindow);
+                    new GlobalSettingsForm(2).ShowDialogWithinSsms(parentWindow);
                 }
                 else
                 {
@@ -106,7 +106,7 @@ namespace WelraVex.Utils
                     "Merge Tool Configuration Needed", MessageBoxButtons.YesNo, MessageBoxIcon.Exclamation) == DialogResult.Yes)
                 {
                     ApplicationLog.Trace("MergeToolPromptYes");
-                    new GlobalSettingsForm(1).ShowDialogWithinSsms(parentWindow);
+                    new GlobalSettingsForm(2).ShowDialogWithinSsms(parentWindow);
                 }
                 else
                 {

@@ -1,7 +1,7 @@
 using System;
 using System.Threading.Tasks;
 using System.Windows.Forms;
-using Framework;
+using WelraVex.Framework;
 using Microsoft.SqlServer.Management.UI.VSIntegration.ObjectExplorer;
 using Microsoft.VisualStudio.Shell;
 using Microsoft.VisualStudio.Shell.Interop;
@@ -107,7 +107,7 @@ namespace WelraVex.MenuItems
 
             if (Common.IsSqlJob((INodeContext)this.Parent))
             {
-                objectGroup = ObjectContextMenuGroup.SqlJobGroup;
+                objectGroup = ObjectContextMenuGroup.JobFolder;
                 commitContext = VersionControlSystem.CommitContext_Type.Database;
             }
 

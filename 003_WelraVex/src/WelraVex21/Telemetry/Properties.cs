@@ -6,6 +6,7 @@ using System.Linq;
 using WelraVex.Extensions;
 using WelraVex.Forms;
 using WelraVex.Licensing;
+using WelraVex.Utils;
 using WelraVex.VCS;
 
 namespace WelraVex.Telemetry
@@ -118,7 +119,7 @@ namespace WelraVex.Telemetry
                 }
                 catch(Exception ex)
                 {
-                    ExceptionHandler.Log(ex, doPrompt: false);
+                    ExceptionHandler.Log(ex, alertUser: false);
                 }
 
                 return null;
@@ -205,7 +206,7 @@ namespace WelraVex.Telemetry
                     return "FuncScalar";
                 case Framework.ObjectContextMenuGroup.TableFunction:
                     return "FuncTable";
-                case Framework.ObjectContextMenuGroup.StoredProc:
+                case Framework.ObjectContextMenuGroup.Procedure:
                     return "SP";
                 case Framework.ObjectContextMenuGroup.Sequence:
                     return "Seq";
@@ -215,9 +216,9 @@ namespace WelraVex.Telemetry
                     return "Syn";
                 case Framework.ObjectContextMenuGroup.DdlTrigger:
                     return "DdlTr";
-                case Framework.ObjectContextMenuGroup.Assembly:
+                case Framework.ObjectContextMenuGroup.SqlAssembly:
                     return "Asm";
-                case Framework.ObjectContextMenuGroup.AgentJob:
+                case Framework.ObjectContextMenuGroup.Job:
                     return "Job";
                 default:
                     return type.ToString();

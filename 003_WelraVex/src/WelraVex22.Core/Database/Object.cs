@@ -12,7 +12,6 @@ using System.Threading.Tasks;
 using WelraVex.Extensions;
 using WelraVex.Utils;
 using static WelraVex.Forms.CommitProgressForm;
-using static WelraVex.Shell.Enums;
 using WelraVex.VCS;
 
 namespace WelraVex.Database
@@ -27,7 +26,7 @@ namespace WelraVex.Database
             var objectTypesWithoutSchema = new ObjectContextMenuGroup[]
             {
                 ObjectContextMenuGroup.DdlTrigger,
-                ObjectContextMenuGroup.SqlAgentJob,
+                ObjectContextMenuGroup.Job,
                 ObjectContextMenuGroup.SqlAssembly,
                 ObjectContextMenuGroup.User,
                 ObjectContextMenuGroup.Role,
@@ -44,6 +43,8 @@ namespace WelraVex.Database
         public string Script { get; private set; }
         public string ConnectionString { get; }
         public string DisplayName { get => HasSchema ? $"{Schema}.{Name}" : Name; }
+        /// <summary>The object's script file, relative to the repository root (null when the database has no connection).</summary>
+        public string ScriptPath => ConnectionInfo.Load(DatabaseContext)?.GetPathToDepth_Relative(this, VersionControlSystem.CommitContext_Type.Item);
         public bool IsIgnored { get; set; }
         public bool? IsUnreadable { get; set; }
         public DBObject.ScriptException.ScriptingErrorCode? UnreadableErrorCode { get; set; }
@@ -53,23 +54,23 @@ namespace WelraVex.Database
             { "Database", ObjectContextMenuGroup.Database },
             { "Table", ObjectContextMenuGroup.Table },
             { "View", ObjectContextMenuGroup.View },
-            { "StoredProcedure", ObjectContextMenuGroup.StoredProcedure },
+            { "StoredProcedure", ObjectContextMenuGroup.Procedure },
             { "TableFolder", ObjectContextMenuGroup.TableFolder },
             { "ViewFolder", ObjectContextMenuGroup.ViewFolder },
-            { "ProcedureFolder", ObjectContextMenuGroup.StoredProcedureFolder },
+            { "ProcedureFolder", ObjectContextMenuGroup.ProcedureFolder },
             { "UserDefinedFunction", ObjectContextMenuGroup.UserDefinedFunction },
-            { "FunctionTable", ObjectContextMenuGroup.FunctionTable },
-            { "FunctionScalar", ObjectContextMenuGroup.FunctionScalar },
+            { "FunctionTable", ObjectContextMenuGroup.TableFunction },
+            { "FunctionScalar", ObjectContextMenuGroup.ScalarFunction },
             { "FunctionFolderTable", ObjectContextMenuGroup.FunctionFolderTable },
             { "FunctionFolderScalar", ObjectContextMenuGroup.FunctionFolderScalar },
             { "Sequence", ObjectContextMenuGroup.Sequence },
             { "SequenceFolder", ObjectContextMenuGroup.SequenceFolder },
             { "Synonym", ObjectContextMenuGroup.Synonym },
             { "SynonymFolder", ObjectContextMenuGroup.SynonymFolder },
-            { "UserDefinedDataType", ObjectContextMenuGroup.DataType },
-            { "UserDefinedTableType", ObjectContextMenuGroup.TableType },
-            { "UserDefinedDataTypeFolder", ObjectContextMenuGroup.DataTypeFolder },
-            { "UserDefinedTableTypeFolder", ObjectContextMenuGroup.TableTypeFolder },
+            { "UserDefinedDataType", ObjectContextMenuGroup.UserDefinedDataType },
+            { "UserDefinedTableType", ObjectContextMenuGroup.UserDefinedTableType },
+            { "UserDefinedDataTypeFolder", ObjectContextMenuGroup.UserDefinedDataTypeFolder },
+            { "UserDefinedTableTypeFolder", ObjectContextMenuGroup.UserDefinedTableTypeFolder },
             { "DdlTrigger", ObjectContextMenuGroup.DdlTrigger },
             { "DdlTriggerFolder", ObjectContextMenuGroup.DdlTriggerFolder },
             { "SqlAssembly", ObjectContextMenuGroup.SqlAssembly },
@@ -78,14 +79,14 @@ namespace WelraVex.Database
             { "Role", ObjectContextMenuGroup.Role },
             { "Schema", ObjectContextMenuGroup.Schema },
             { "SecurityPolicy", ObjectContextMenuGroup.SecurityPolicy },
-            { "Jobs", ObjectContextMenuGroup.Job },
-            { "Job", ObjectContextMenuGroup.SqlAgentJob }
+            { "Jobs", ObjectContextMenuGroup.JobFolder },
+            { "Job", ObjectContextMenuGroup.Job }
         };
 
         public DBObject(ObjectContextMenuGroup dataObjectType, string connectionString, DatabaseContext dbCtx, string name, string schema)
         {
             DataObjectType = dataObjectType;
-            if ((dataObjectType != ObjectContextMenuGroup.SqlAgentJob) && (!connectionString.ToLower().Contains(";database=")))
+            if ((dataObjectType != ObjectContextMenuGroup.Job) && (!connectionString.ToLower().Contains(";database=")))
                 connectionString += $";Database={dbCtx.DatabaseName}";
             ConnectionString = connectionString;
             DatabaseContext = dbCtx;
@@ -104,8 +105,8 @@ namespace WelraVex.Database
             {
                 string type = parentContextUrn.GetAttribute("Type");
                 DataObjectType =
-                    (type != null && type.Split('[')[0] == "UserDefinedFunction" && type.Split('[').Last().Contains("1")) ? ObjectContextMenuGroup.FunctionScalar :
-                    (type != null && type.Split('[')[0] == "UserDefinedFunction" && type.Split('[').Last().Contains("2")) ? ObjectContextMenuGroup.FunctionTable :
+                    (type != null && type.Split('[')[0] == "UserDefinedFunction" && type.Split('[').Last().Contains("1")) ? ObjectContextMenuGroup.ScalarFunction :
+                    (type != null && type.Split('[')[0] == "UserDefinedFunction" && type.Split('[').Last().Contains("2")) ? ObjectContextMenuGroup.TableFunction :
                     throw new NotImplementedException($"Error disambiguating function type: Folder type not recognized: {parentContextUrn.GetAttribute("Type")}");
             }
 
@@ -166,14 +167,14 @@ namespace WelraVex.Database
                         throw new InvalidOperationException("Cannot script unknown object type");
                     case ObjectContextMenuGroup.TableFolder:
                     case ObjectContextMenuGroup.ViewFolder:
-                    case ObjectContextMenuGroup.StoredProcedureFolder:
+                    case ObjectContextMenuGroup.ProcedureFolder:
                     case ObjectContextMenuGroup.FunctionFolderTable:
                     case ObjectContextMenuGroup.FunctionFolderScalar:
-                    case ObjectContextMenuGroup.TableTypeFolder:
-                    case ObjectContextMenuGroup.DataTypeFolder:
+                    case ObjectContextMenuGroup.UserDefinedTableTypeFolder:
+                    case ObjectContextMenuGroup.UserDefinedDataTypeFolder:
                     case ObjectContextMenuGroup.SequenceFolder:
                     case ObjectContextMenuGroup.SynonymFolder:
-                    case ObjectContextMenuGroup.Security:
+                    case ObjectContextMenuGroup.SecurityFolder:
                     case ObjectContextMenuGroup.UserFolder:
                     case ObjectContextMenuGroup.RoleFolder:
                     case ObjectContextMenuGroup.SchemaFolder:
@@ -181,19 +182,19 @@ namespace WelraVex.Database
                         throw new InvalidOperationException("Cannot script folder object type");
                     case ObjectContextMenuGroup.Database:
                         throw new InvalidOperationException("Cannot script database object type");
-                    case ObjectContextMenuGroup.DataType:
+                    case ObjectContextMenuGroup.UserDefinedDataType:
                         this.Script = smo.ScriptUserDefinedDataType(Name, Schema);
                         break;
-                    case ObjectContextMenuGroup.TableType:
+                    case ObjectContextMenuGroup.UserDefinedTableType:
                         this.Script = smo.ScriptUserDefinedTableType(Name, Schema);
                         break;
-                    case ObjectContextMenuGroup.FunctionScalar:
-                    case ObjectContextMenuGroup.FunctionTable:
+                    case ObjectContextMenuGroup.ScalarFunction:
+                    case ObjectContextMenuGroup.TableFunction:
                     case ObjectContextMenuGroup.UserDefinedFunction:
-                        UsePrescriptedScriptIfPresent(prescriptedScriptsOfType, () => GenerateNonTableScript(DbObjectType.TableValuedFunction, smo.MsSqlConnection));
+                        UsePrescriptedScriptIfPresent(prescriptedScriptsOfType, () => GenerateNonTableScript(DbObjectType.Function, smo.MsSqlConnection));
                         break;
-                    case ObjectContextMenuGroup.StoredProcedure:
-                        UsePrescriptedScriptIfPresent(prescriptedScriptsOfType, () => GenerateNonTableScript(DbObjectType.StoredProcedure, smo.MsSqlConnection));
+                    case ObjectContextMenuGroup.Procedure:
+                        UsePrescriptedScriptIfPresent(prescriptedScriptsOfType, () => GenerateNonTableScript(DbObjectType.Procedure, smo.MsSqlConnection));
                         break;
                     case ObjectContextMenuGroup.Table:
                         UsePrescriptedScriptIfPresent(prescriptedScriptsOfType, () => smo.ScriptTable(Name, Schema));
@@ -232,10 +233,10 @@ namespace WelraVex.Database
                     case ObjectContextMenuGroup.SecurityPolicy:
                         this.Script = smo.ScriptSecurityPolicy(Name, Schema);
                         break;
-                    case ObjectContextMenuGroup.SqlAgentJob:
+                    case ObjectContextMenuGroup.Job:
                         this.Script = smo.ScriptSqlAgentJob(Name);
                         break;
-                    case ObjectContextMenuGroup.Table_StaticData:
+                    case ObjectContextMenuGroup.TableData:
                         void cb(string warning) => progress?.Report(new ProgressLog(MessageType.Warning, warning, null));
 
                         var conInfo1 = ConnectionInfo.Load(DatabaseContext);
@@ -247,7 +248,7 @@ namespace WelraVex.Database
                         }
                         else
                         {
-                            var sde = new StaticDataUpsertExporter(DatabaseContext, batchSize: 1000, cb);
+                            var sde = new StaticDataUpsertExporter(DatabaseContext, streamThreshold: 1000, cb);
                             Script = sde.ExportToString(Schema, Name);
                         }
                         break;
@@ -353,7 +354,7 @@ namespace WelraVex.Database
 
         internal static List<DBObject> Load(ObjectContextMenuGroup dataObjectType, string connectionString, DatabaseContext dbCtx)
         {
-            if (new[] { ObjectContextMenuGroup.JobFolder, ObjectContextMenuGroup.Job, ObjectContextMenuGroup.SqlAgentJob }.Contains(dataObjectType))
+            if (new[] { ObjectContextMenuGroup.JobFolder, ObjectContextMenuGroup.Job }.Contains(dataObjectType))
             {
                 var smo = new SMOOperations(connectionString, dbCtx.BaseComponentName, dbCtx.DatabaseName, System.Threading.CancellationToken.None);
                 List<DBObject> result;
@@ -361,12 +362,9 @@ namespace WelraVex.Database
                 switch (dataObjectType)
                 {
                     case ObjectContextMenuGroup.JobFolder:
-                        result = Load(ObjectContextMenuGroup.Job, connectionString, dbCtx);
-                        break;
-                    case ObjectContextMenuGroup.Job: //Job is more like a folder really
                         result = smo
                             .GetSqlAgentJobs()
-                            .Select(x => new DBObject(ObjectContextMenuGroup.SqlAgentJob,
+                            .Select(x => new DBObject(ObjectContextMenuGroup.Job,
                                                             connectionString,
                                                             dbCtx,
                                                             x,
@@ -392,40 +390,40 @@ namespace WelraVex.Database
             switch (dataObjectType)
             {
                 case ObjectContextMenuGroup.TableFolder:
-                    databaseObjectsOfType = ssms.GetObjectMetadata(dbCtx.DatabaseName, DbObjectType.UserTable, MsSql.FunctionType.Both);
+                    databaseObjectsOfType = ssms.GetObjectMetadata(dbCtx.DatabaseName, DbObjectType.Table, MsSql.FunctionType.None);
                     copiedDataObjectType = ObjectContextMenuGroup.Table;
                     break;
-                case ObjectContextMenuGroup.StoredProcedureFolder:
-                    databaseObjectsOfType = ssms.GetObjectMetadata(dbCtx.DatabaseName, DbObjectType.StoredProcedure, MsSql.FunctionType.Both);
-                    copiedDataObjectType = ObjectContextMenuGroup.StoredProcedure;
+                case ObjectContextMenuGroup.ProcedureFolder:
+                    databaseObjectsOfType = ssms.GetObjectMetadata(dbCtx.DatabaseName, DbObjectType.Procedure, MsSql.FunctionType.None);
+                    copiedDataObjectType = ObjectContextMenuGroup.Procedure;
                     break;
                 case ObjectContextMenuGroup.FunctionFolderScalar:
-                    databaseObjectsOfType = ssms.GetObjectMetadata(dbCtx.DatabaseName, DbObjectType.TableValuedFunction, MsSql.FunctionType.Function_Scalar);
-                    copiedDataObjectType = ObjectContextMenuGroup.FunctionScalar;
+                    databaseObjectsOfType = ssms.GetObjectMetadata(dbCtx.DatabaseName, DbObjectType.Function, MsSql.FunctionType.Scalar);
+                    copiedDataObjectType = ObjectContextMenuGroup.ScalarFunction;
                     break;
                 case ObjectContextMenuGroup.FunctionFolderTable:
-                    databaseObjectsOfType = ssms.GetObjectMetadata(dbCtx.DatabaseName, DbObjectType.TableValuedFunction, MsSql.FunctionType.Function_Table);
-                    copiedDataObjectType = ObjectContextMenuGroup.FunctionTable;
+                    databaseObjectsOfType = ssms.GetObjectMetadata(dbCtx.DatabaseName, DbObjectType.Function, MsSql.FunctionType.Table);
+                    copiedDataObjectType = ObjectContextMenuGroup.TableFunction;
                     break;
                 case ObjectContextMenuGroup.ViewFolder:
-                    databaseObjectsOfType = ssms.GetObjectMetadata(dbCtx.DatabaseName, DbObjectType.View, MsSql.FunctionType.Both);
+                    databaseObjectsOfType = ssms.GetObjectMetadata(dbCtx.DatabaseName, DbObjectType.View, MsSql.FunctionType.None);
                     copiedDataObjectType = ObjectContextMenuGroup.View;
                     break;
                 case ObjectContextMenuGroup.SequenceFolder:
-                    databaseObjectsOfType = ssms.GetObjectMetadata(dbCtx.DatabaseName, DbObjectType.Sequence, MsSql.FunctionType.Both);
+                    databaseObjectsOfType = ssms.GetObjectMetadata(dbCtx.DatabaseName, DbObjectType.Sequence, MsSql.FunctionType.None);
                     copiedDataObjectType = ObjectContextMenuGroup.Sequence;
                     break;
                 case ObjectContextMenuGroup.SynonymFolder:
-                    databaseObjectsOfType = ssms.GetObjectMetadata(dbCtx.DatabaseName, DbObjectType.Synonym, MsSql.FunctionType.Both);
+                    databaseObjectsOfType = ssms.GetObjectMetadata(dbCtx.DatabaseName, DbObjectType.Synonym, MsSql.FunctionType.None);
                     copiedDataObjectType = ObjectContextMenuGroup.Synonym;
                     break;
-                case ObjectContextMenuGroup.DataTypeFolder:
+                case ObjectContextMenuGroup.UserDefinedDataTypeFolder:
                     databaseObjectsOfType = ssms.GetTypeMetadata(dbCtx.DatabaseName, DbObjectType.UserDefinedDataType);
-                    copiedDataObjectType = ObjectContextMenuGroup.DataType;
+                    copiedDataObjectType = ObjectContextMenuGroup.UserDefinedDataType;
                     break;
-                case ObjectContextMenuGroup.TableTypeFolder:
+                case ObjectContextMenuGroup.UserDefinedTableTypeFolder:
                     databaseObjectsOfType = ssms.GetTypeMetadata(dbCtx.DatabaseName, DbObjectType.UserDefinedTableType);
-                    copiedDataObjectType = ObjectContextMenuGroup.TableType;
+                    copiedDataObjectType = ObjectContextMenuGroup.UserDefinedTableType;
                     break;
                 case ObjectContextMenuGroup.DdlTriggerFolder:
                     databaseObjectsOfType = ssms.GetDdlTriggerMetadata(dbCtx.DatabaseName);
@@ -435,7 +433,7 @@ namespace WelraVex.Database
                     databaseObjectsOfType = ssms.GetAssemblyMetadata(dbCtx.DatabaseName);
                     copiedDataObjectType = ObjectContextMenuGroup.SqlAssembly;
                     break;
-                case ObjectContextMenuGroup.Security:
+                case ObjectContextMenuGroup.SecurityFolder:
                     dbObjects.AddRange(Load(ObjectContextMenuGroup.SchemaFolder, connectionString, dbCtx));
                     dbObjects.AddRange(Load(ObjectContextMenuGroup.RoleFolder, connectionString, dbCtx));
                     dbObjects.AddRange(Load(ObjectContextMenuGroup.UserFolder, connectionString, dbCtx));
@@ -492,23 +490,23 @@ namespace WelraVex.Database
                     }
                 case ObjectContextMenuGroup.Database:
                     dbObjects.AddRange(Load(ObjectContextMenuGroup.TableFolder, connectionString, dbCtx));
-                    dbObjects.AddRange(Load(ObjectContextMenuGroup.StoredProcedureFolder, connectionString, dbCtx));
+                    dbObjects.AddRange(Load(ObjectContextMenuGroup.ProcedureFolder, connectionString, dbCtx));
                     dbObjects.AddRange(Load(ObjectContextMenuGroup.ViewFolder, connectionString, dbCtx));
                     dbObjects.AddRange(Load(ObjectContextMenuGroup.FunctionFolderTable, connectionString, dbCtx));
                     dbObjects.AddRange(Load(ObjectContextMenuGroup.FunctionFolderScalar, connectionString, dbCtx));
                     dbObjects.AddRange(Load(ObjectContextMenuGroup.SequenceFolder, connectionString, dbCtx));
                     dbObjects.AddRange(Load(ObjectContextMenuGroup.SynonymFolder, connectionString, dbCtx));
-                    dbObjects.AddRange(Load(ObjectContextMenuGroup.DataTypeFolder, connectionString, dbCtx));
-                    dbObjects.AddRange(Load(ObjectContextMenuGroup.TableTypeFolder, connectionString, dbCtx));
+                    dbObjects.AddRange(Load(ObjectContextMenuGroup.UserDefinedDataTypeFolder, connectionString, dbCtx));
+                    dbObjects.AddRange(Load(ObjectContextMenuGroup.UserDefinedTableTypeFolder, connectionString, dbCtx));
                     dbObjects.AddRange(Load(ObjectContextMenuGroup.DdlTriggerFolder, connectionString, dbCtx));
                     dbObjects.AddRange(Load(ObjectContextMenuGroup.SqlAssemblyFolder, connectionString, dbCtx));
 
                     var databaseConnInfo = ConnectionInfo.Load(dbCtx);
                     if (databaseConnInfo?.IncludeSecurityObjects ?? false)
-                        dbObjects.AddRange(Load(ObjectContextMenuGroup.Security, connectionString, dbCtx));
+                        dbObjects.AddRange(Load(ObjectContextMenuGroup.SecurityFolder, connectionString, dbCtx));
                     else
                     {
-                        var securityObjects = Load(ObjectContextMenuGroup.Security, connectionString, dbCtx);
+                        var securityObjects = Load(ObjectContextMenuGroup.SecurityFolder, connectionString, dbCtx);
                         foreach (var o in securityObjects)
                             o.IsIgnored = true;
                         dbObjects.AddRange(securityObjects);
@@ -564,7 +562,7 @@ namespace WelraVex.Database
                 return new DBObject.ScriptException(name, ex.InnerException?.Message ?? ex.Message);
             }
 
-            public static ScriptException StaticDataExportFailed(string name, string message) => new DBObject.ScriptException(name, message);
+            public static ScriptException StaticDataExportFailed(string table, string message) => new DBObject.ScriptException(table, message);
         }
     }
 }

@@ -55,7 +55,7 @@ namespace WelraVex.VCS
         /// Returns TFVC history entries for the given repo-relative paths.
         /// Deduplicates by Changeset ID.
         /// </summary>
-        public async Task<(List<(int id, DateTime timestamp, string author, string comment)> rows, bool hasMore)> GetHistoryAsync(
+        public async Task<(List<(int Revision, DateTime Time, string Author, string Subject)> entries, bool isTruncated)> GetHistoryAsync(
             IReadOnlyList<string> targetRepoRelativePaths,
             int count,
             string startingAfterId,         // string id or null

@@ -8,6 +8,7 @@ using System.Reflection;
 using System.Security.Cryptography;
 using System.Text;
 using WelraVex.Extensions;
+using WelraVex.Utils;
 
 namespace WelraVex
 {

@@ -1,6 +1,5 @@
 using Microsoft.Win32;
 using SSMSAddin.Database.MsSql;
-using SSMSAddin.UI.Subforms;
 using System;
 using System.Data;
 using System.Diagnostics;
@@ -11,7 +10,7 @@ using WelraVex.Database;
 using WelraVex.Troubleshooting;
 using WelraVex.Utils;
 using WelraVex.Logging;
-using Framework = SSMSAddin.Framework;
+using Framework = WelraVex.Framework;
 using ErrorDialog = WelraVex.Utils.ErrorDialog;
 
 namespace WelraVex;
@@ -54,7 +53,9 @@ public static class ExceptionHandler
 		}
 	}
 
-	public static void Warn(Exception ex, string id, string? info = null, bool writeToLogFile = false)
+	/// <param name="show">Also opens the error dialog.</param>
+	/// <param name="handleSilently">False opens the error dialog too.</param>
+	public static void Warn(this Exception ex, string id, string? info = null, bool writeToLogFile = false, bool show = false, bool handleSilently = true)
 	{
 		try
 		{
@@ -71,10 +72,15 @@ public static class ExceptionHandler
 			ExceptionHandler_Minimal.LogSafely(exx, "Warn", false, true);
 			ExceptionHandler_Minimal.LogSafely(ex, id, false, true);
 		}
+
+		if (show || !handleSilently)
+		{
+			ShowErrorDialog(ex);
+		}
 	}
 
 	// preventing code redundancy
-	public static void LogSilently(Exception ex, string context)
+	public static void LogSilently(this Exception ex, string context = null)
 	{
 		Log(ex, context, null, false);
 	}
@@ -86,14 +92,25 @@ public static class ExceptionHandler
 	/// <param name="context"></param>
 	/// <param name="connectionString"></param>
 	/// <param name="alertUser"></param>
-	public static void Log(Exception ex, string context, string? connectionString = null, bool alertUser = true)
+	/// <param name="handleSilently">True: only logs (the same as alertUser false).</param>
+	/// <param name="show">False: only logs (the same as alertUser false).</param>
+	/// <param name="onlyFirstExceptionDetail">Logs only the first exception's type and message, not the inner exceptions and stack.</param>
+	/// <param name="logAsInfo">Logs at Info level: an expected failure, not an error.</param>
+	/// <param name="includeInMetric">False: a failure the caller handles itself (retries or rethrows): logged as a warning, no dialog.</param>
+	public static void Log(this Exception ex, string context = null, string? connectionString = null, bool alertUser = true,
+		bool handleSilently = false, bool show = true, bool onlyFirstExceptionDetail = false, bool logAsInfo = false,
+		bool includeInMetric = true)
 	{
+		alertUser = alertUser && show && !handleSilently && includeInMetric;
+		var level = logAsInfo ? global::NLog.LogLevel.Info
+			: includeInMetric ? global::NLog.LogLevel.Error
+			: global::NLog.LogLevel.Warn;
 		try
 		{
-			string errorMessage = BuildErrorMessage(ex, context, connectionString);
+			string errorMessage = BuildErrorMessage(ex, context, connectionString, onlyFirstExceptionDetail);
 			string loggerName = ResolveLoggerName();
 
-			if (!TryWriteWithNLog(global::NLog.LogLevel.Error, loggerName, errorMessage))
+			if (!TryWriteWithNLog(level, loggerName, errorMessage))
 			{
 				ExceptionHandler_Minimal.AppendLineSafely(ErrorLogPath, BuildFallbackLine("ERROR", loggerName, errorMessage));
 			}
@@ -107,16 +124,30 @@ public static class ExceptionHandler
 		{
 			if (alertUser)
 			{
-				try
-				{
-					var state = new State(ErrorContext.Logger, Common.SsmsWindowHandle, ex, null, false);
-					ErrorDialog.ShowDialog(state);
-				}
-				catch (Exception anyerr2)
-				{
-					ExceptionHandler_Minimal.LogSafely(anyerr2, "Log", false, true);
-				}
+				ShowErrorDialog(ex);
 			}
+		}
+	}
+
+	/// <summary>
+	/// Opens the error dialog for a logged failure. The dialog and its troubleshooters log their own
+	/// failures through Log: while an error dialog is open, a failure is only logged, so one failing
+	/// dialog can't open the next without end.
+	/// </summary>
+	private static void ShowErrorDialog(Exception ex)
+	{
+		try
+		{
+			if (ErrorDialog.IsShowing)
+			{
+				return;
+			}
+			var state = new State(ErrorContext.Logger, Common.SsmsWindowHandle, ex, null, false);
+			ErrorDialog.ShowDialog(state);
+		}
+		catch (Exception anyerr2)
+		{
+			ExceptionHandler_Minimal.LogSafely(anyerr2, "Log", false, true);
 		}
 	}
 
@@ -152,12 +183,14 @@ public static class ExceptionHandler
 		return core.ExecuteDataSet("SELECT serverproperty('edition')").Tables[0].Rows[0].ItemArray[0].ToString()!;
 	}
 
-	private static string BuildErrorMessage(Exception ex, string context, string? connectionString)
+	private static string BuildErrorMessage(Exception ex, string context, string? connectionString, bool onlyFirstExceptionDetail = false)
 	{
 		return BuildStructuredMessage("Error",
 			("Context", string.IsNullOrWhiteSpace(context) ? "unidentified module" : context),
 			("Connection", connectionString),
-			("Exception", LoggingRedactor.DescribeException(ex)));
+			("Exception", onlyFirstExceptionDetail && ex != null
+				? LoggingRedactor.RedactSecrets($"{ex.GetType().FullName}: {ex.Message}")
+				: LoggingRedactor.DescribeException(ex)));
 	}
 
 	private static string BuildWarningMessage(Exception ex, string id, string? info)

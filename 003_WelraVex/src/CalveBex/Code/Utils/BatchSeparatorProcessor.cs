@@ -4,8 +4,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Text;
-using VSQL;
-using static WelraVex.Common;
+using static WelraVex.Utils.Common;
 
 namespace WelraVex.Utils
 {
@@ -15,7 +14,7 @@ namespace WelraVex.Utils
         private const string GoToken = "GO";
 
         // Entry point
-        public static string EnsureBatchSeparators(string script, Forms.ObjectManagementForms.Framework.ObjectContextMenuGroup objectType)
+        public static string EnsureBatchSeparators(string script, Framework.ObjectContextMenuGroup objectType)
         {
             if (script == null || script.Length == 0) return script;
             if (string.IsNullOrWhiteSpace(script)) return script;  // Whitespace-only doesn't need processing
@@ -23,10 +22,10 @@ namespace WelraVex.Utils
             try
             {
                 // Triggers don't need batch separators
-                if (objectType == Forms.ObjectManagementForms.Framework.ObjectContextMenuGroup.Triggers) return script;
+                if (objectType is Framework.ObjectContextMenuGroup.Trigger or Framework.ObjectContextMenuGroup.DdlTrigger) return script;
 
                 // Tables only need a trailing GO
-                if (objectType == Forms.ObjectManagementForms.Framework.ObjectContextMenuGroup.Tables)
+                if (objectType == Framework.ObjectContextMenuGroup.Table)
                     return EnsureTrailingGo(script);
 
                 // All other object types: parse and add GO between statements
@@ -246,7 +245,7 @@ namespace WelraVex.Utils
 
                 case TableValuedFunctionReturnType tableReturn:
                     // Table-valued functions don't have StatementList for their body
-                    return tableReturn.DeclareTableVariableBody != null ? null : null;
+                    return tableReturn.DeclareTableVariableBody != null ? func.StatementList : null;
 
                 case ScalarFunctionReturnType:
                     return func.StatementList;

@@ -12,9 +12,6 @@ using WelraVex.Licensing;
 using WelraVex.Logging;
 using WelraVex.Utils;
 using WelraVex.VCS;
-using WelraVex.VCS.Git;
-using WelraVex.VCS.SVN;
-using WelraVex.VCS.TFS;
 
 namespace WelraVex.Forms
 {

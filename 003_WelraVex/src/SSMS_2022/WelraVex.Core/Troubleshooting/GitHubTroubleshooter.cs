@@ -6,7 +6,6 @@ using System.Threading.Tasks;
 using System.Windows.Forms;
 using Microsoft.VisualStudio.Threading;
 using Octokit;
-using WelraVex.Diff;
 using FileMode = System.IO.FileMode;
 using System.CodeDom.Compiler;
 using TfsUrlParser;

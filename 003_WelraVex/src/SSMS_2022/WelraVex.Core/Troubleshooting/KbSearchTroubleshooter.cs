@@ -92,7 +92,7 @@ namespace WelraVex.Troubleshooting
                     return TroubleshootingExtensions.Report(Resolution.Unresolved, "No results found in WelraVex online documentation", null);
                 }
 
-                if (items.Length > 0)
+                if (items.Length > 1)
                 {
                     ApplicationLog.Debug("TsKbResultMultiple", searched.Message);
                     ExceptionHandler.Log(new InvalidDataException("Multiple KB results for " + searched?.ToString(), input.TopLevelException), "KbSearchTroubleshooter.Execute.NoResults");

@@ -9,6 +9,7 @@ using System.Windows.Forms;
 using WelraVex.Extensions;
 using WelraVex.Logging;
 using WelraVex.MenuItems;
+using WelraVex.Utils;
 using WelraVex.VCS;
 
 namespace WelraVex.Forms
@@ -43,7 +44,7 @@ namespace WelraVex.Forms
 
             try
             {
-                var form = new HistoryForm(new HistoryFormModel(connection, context, progressWindow, progress, cancellationToken: cancellationToken, scopeObjects: scopeObjects));
+                var form = new HistoryForm(new HistoryFormModel(connection, context, progressWindow, progress, false, false, cancellationToken: cancellationToken, scopeObjects: scopeObjects));
                 form.FormClosed += async (sender, e) =>
                 {
                     try
@@ -90,7 +91,7 @@ namespace WelraVex.Forms
             IWin32Window parentWindow,
             IProgress<CommitProgressForm.ProgressLog> progress,
             CancellationToken cancellationToken,
-            Action startCommit,
+            Action startCommit = null,
             IEnumerable<Database.DBObject> scopeObjects = null)
         {
             ApplicationLog.Trace("HistoryOpen", nameof(GetRevision));
@@ -104,7 +105,7 @@ namespace WelraVex.Forms
                     try
                     {
                         form.Close();
-                        startCommit.Invoke();
+                        startCommit?.Invoke();
                     }
                     catch (Exception ex) { ExceptionHandler.Log(ex, "HistoryForm.GetRevision.StartCommit", null, true); }
                 };

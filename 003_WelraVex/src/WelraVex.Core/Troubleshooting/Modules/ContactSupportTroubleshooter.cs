@@ -1,5 +1,6 @@
 using System;
 using WelraVex.Extensions;
+using Resolution = WelraVex.Troubleshooting.TroubleshootingResolution.Resolution;
 
 namespace WelraVex.Troubleshooting
 {

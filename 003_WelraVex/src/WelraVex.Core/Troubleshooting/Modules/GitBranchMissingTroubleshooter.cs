@@ -1,5 +1,6 @@
 using WelraVex.Forms;
-using WelraVex.VCS.LibGit2SharpRepo;
+using static WelraVex.VCS.LibGit2SharpRepo;
+using Resolution = WelraVex.Troubleshooting.TroubleshootingResolution.Resolution;
 
 namespace WelraVex.Troubleshooting
 {

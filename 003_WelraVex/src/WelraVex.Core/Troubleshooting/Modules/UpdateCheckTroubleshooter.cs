@@ -1,4 +1,5 @@
 using WelraVex.Extensions;
+using Resolution = WelraVex.Troubleshooting.TroubleshootingResolution.Resolution;
 using WelraVex.Utils;
 
 namespace WelraVex.Troubleshooting

@@ -15,7 +15,8 @@ namespace WelraVex.Utils.Toasts
             Send,
             Feedback,
             OpenConnSettings,
-            DelayWalkthrough
+            DelayWalkthrough,
+            Dismiss
         }
 
         public enum Sentiment_Type

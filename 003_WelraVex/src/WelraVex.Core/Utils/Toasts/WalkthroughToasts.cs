@@ -108,7 +108,7 @@ namespace WelraVex.Utils.Toasts
                         break;
                     }
 
-                    var connInfo = WelraVex.VCS.ConnectionInfo.Load(DatabaseContext.Load(db.Urn, _latestConnection.ConnectionString));
+                    var connInfo = WelraVex.VCS.ConnectionInfo.Load(DatabaseContext.Load(db.Urn, _latestConnection.ConnectionString, _latestConnection));
                     if (connInfo == null)
                         dbs.Add((db.Urn.ToString(), db.Name));
                 }

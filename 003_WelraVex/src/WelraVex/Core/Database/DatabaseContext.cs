@@ -177,7 +177,7 @@ namespace WelraVex.Database
       return Load(new Urn(ctx), ConnectionConjurer.GetConnectionString(node), ConnectionConjurer.GetServerConnection(node));
     }
 
-    public static DatabaseContext Load(Urn urn, string connectionString, ServerConnection? ssmsConnection)
+    public static DatabaseContext Load(Urn urn, string connectionString, ServerConnection? ssmsConnection = null)
     {
       if (TryGetCached(urn, out DatabaseContext? dbCtx) && dbCtx is not null)
         return dbCtx;
@@ -261,7 +261,7 @@ namespace WelraVex.Database
       if (urn.IsSqlJob())
         return serverName;
 
-      if (Settings.CurrentSettings.ReplaceServerNameWithAvailabilityGroupName)
+      if (WelraVex.Settings.CurrentSettings.ReplaceServerNameWithAvailabilityGroupName)
       {
         var dbName = GetDatabaseName(urn);
         var agName = AvailabilityGroupHelper.GetAvailabilityGroupName(serverName, dbName, IsHadrEnabled, ExecuteSql);

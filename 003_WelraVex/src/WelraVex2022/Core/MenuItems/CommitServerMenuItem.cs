@@ -5,6 +5,7 @@ using System.Linq;
 using System.Threading.Tasks;
 using System.Windows.Forms;
 using WelraVex.Extensions;
+using WelraVex.Utils;
 
 namespace WelraVex.MenuItems
 {
@@ -215,8 +216,8 @@ namespace WelraVex.MenuItems
                     continue;
 
                 if (database.State != Microsoft.SqlServer.Management.Smo.SqlSmoState.Existing
-                    && database.Status != Microsoft.SqlServer.Management.Smo.DatabaseStatus.Normal
-                    && database.Status != Microsoft.SqlServer.Management.Smo.DatabaseStatus.AutoClosed)
+                    || (database.Status != Microsoft.SqlServer.Management.Smo.DatabaseStatus.Normal
+                    && database.Status != Microsoft.SqlServer.Management.Smo.DatabaseStatus.AutoClosed))
                 {
                     continue;
                 }
@@ -233,7 +234,7 @@ namespace WelraVex.MenuItems
                 if (server.JobServer is not null)
                 {
                     using var throbber = steadyProgress.GetConstantThrobber(new(Forms.CommitProgressForm.MessageType.Preparing, "Loading Job Server... {0}"));
-                    var result = await CommitProgressPrepare(server.JobServer.Urn, Framework.ObjectContextMenuGroup.SqlJob);
+                    var result = await CommitProgressPrepare(server.JobServer.Urn, Framework.ObjectContextMenuGroup.JobFolder);
                     if (result is not null)
                         connections.Add(result.Value);
                 }

@@ -5,6 +5,7 @@ using System.Windows.Forms;
 using Microsoft.SqlServer.Management.UI.VSIntegration.ObjectExplorer;
 using WelraVex.Database;
 using WelraVex.Extensions;
+using WelraVex.Utils;
 using WelraVex.VCS;
 
 namespace WelraVex.MenuItems
@@ -99,7 +100,7 @@ namespace WelraVex.MenuItems
                         var tableName = obj.HasSchema ? obj.Schema + "." + obj.Name : obj.Name;
                         if (connInfo.StaticDataTables?.Any(t => t.Name == tableName) == true)
                         {
-                            var obj2 = new Database.DBObject(Framework.ObjectContextMenuGroup.EntireTable, menuItemBaseParent.Connection.ConnectionString, dbCtx, obj.Name, obj.Schema);
+                            var obj2 = new Database.DBObject(Framework.ObjectContextMenuGroup.TableData, menuItemBaseParent.Connection.ConnectionString, dbCtx, obj.Name, obj.Schema);
                             scopeObjects.Add(obj2);
                         }
                     }
@@ -117,7 +118,7 @@ namespace WelraVex.MenuItems
                         }
                         else if (context == Forms.HistoryFormModel.ContextType.Database)
                         {
-                            var type = Common.IsSqlJob(Parent) ? Framework.ObjectContextMenuGroup.SqlJob : Framework.ObjectContextMenuGroup.Database;
+                            var type = Common.IsSqlJob(Parent) ? Framework.ObjectContextMenuGroup.JobFolder : Framework.ObjectContextMenuGroup.Database;
                             var objs = await Database.DBObject.LoadAsync(type, menuItemBaseParent.Connection.ConnectionString, dbCtx);
                             await vcs.CommitAsync(objs, VersionControlSystem.CommitContext_Type.Database, VersionControlSystem.CommitWorkflowMode.Commit);
                         }

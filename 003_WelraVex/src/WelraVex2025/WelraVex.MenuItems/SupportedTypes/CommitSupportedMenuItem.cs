@@ -2,7 +2,7 @@ using System;
 using System.Linq;
 using System.Threading.Tasks;
 using System.Windows.Forms;
-using Framework;
+using WelraVex.Framework;
 using Microsoft.SqlServer.Management.Sdk.Sfc;
 using Microsoft.SqlServer.Management.UI.VSIntegration.ObjectExplorer;
 using Microsoft.VisualStudio.Shell;
@@ -109,26 +109,26 @@ namespace WelraVex.MenuItems
                 commitContext = VersionControlSystem.CommitContext_Type.Type;
                 var objectContextGroup = Parent.InvariantName switch
                 {
-                    "DatabaseSecurity" => ObjectContextMenuGroup.DatabaseSecurityGroup,
-                    "Roles" => ObjectContextMenuGroup.DatabaseRolesGroup,
-                    "DatabaseRoles" => ObjectContextMenuGroup.DatabaseRolesGroup,
+                    "DatabaseSecurity" => ObjectContextMenuGroup.SecurityFolder,
+                    "Roles" => ObjectContextMenuGroup.RoleFolder,
+                    "DatabaseRoles" => ObjectContextMenuGroup.RoleFolder,
                     _ => nodeUrn.GetAttribute("Type") switch
                     {
-                        "Table" => ObjectContextMenuGroup.TableGroup,
-                        "View" => ObjectContextMenuGroup.ViewGroup,
-                        "StoredProcedure" => ObjectContextMenuGroup.StoredProceduredGroup,
-                        "Sequence" => ObjectContextMenuGroup.SequenceGroup,
-                        "Synonym" => ObjectContextMenuGroup.SynonymGroup,
-                        "User" => ObjectContextMenuGroup.DatabaseUserGroup,
-                        "Role" => ObjectContextMenuGroup.DatabaseRolesGroup,
-                        "Schema" => ObjectContextMenuGroup.SchemaGroup,
-                        "UserDefinedTableType" => ObjectContextMenuGroup.UserDefinedTableTypeGroup,
-                        "UserDefinedDataType" => ObjectContextMenuGroup.UserDefinedTypeCRUDGroup,
-                        "DdlTrigger" => ObjectContextMenuGroup.DdlTriggerGroup,
-                        "SqlAssembly" => ObjectContextMenuGroup.SqlAssemblyGroup,
-                        "Job" => ObjectContextMenuGroup.SqlJobFolderGroup,
-                        var type when type?.Split('[')[0] == "UserDefinedFunction" && type.Split('[').Last().Contains("1") => ObjectContextMenuGroup.ScalarValueFunctionGroup,
-                        var type when type?.Split('[')[0] == "UserDefinedFunction" && type.Split('[').Last().Contains("2") => ObjectContextMenuGroup.TableValueFunctionGroup,
+                        "Table" => ObjectContextMenuGroup.TableFolder,
+                        "View" => ObjectContextMenuGroup.ViewFolder,
+                        "StoredProcedure" => ObjectContextMenuGroup.ProcedureFolder,
+                        "Sequence" => ObjectContextMenuGroup.SequenceFolder,
+                        "Synonym" => ObjectContextMenuGroup.SynonymFolder,
+                        "User" => ObjectContextMenuGroup.UserFolder,
+                        "Role" => ObjectContextMenuGroup.RoleFolder,
+                        "Schema" => ObjectContextMenuGroup.SchemaFolder,
+                        "UserDefinedTableType" => ObjectContextMenuGroup.UserDefinedTableTypeFolder,
+                        "UserDefinedDataType" => ObjectContextMenuGroup.UserDefinedDataTypeFolder,
+                        "DdlTrigger" => ObjectContextMenuGroup.DdlTriggerFolder,
+                        "SqlAssembly" => ObjectContextMenuGroup.SqlAssemblyFolder,
+                        "Job" => ObjectContextMenuGroup.JobFolder,
+                        var type when type?.Split('[')[0] == "UserDefinedFunction" && type.Split('[').Last().Contains("1") => ObjectContextMenuGroup.FunctionFolderScalar,
+                        var type when type?.Split('[')[0] == "UserDefinedFunction" && type.Split('[').Last().Contains("2") => ObjectContextMenuGroup.FunctionFolderTable,
                         _ => throw new NotImplementedException("Folder type not recognized: " + nodeUrn.GetAttribute("Type"))
                     }
                 };

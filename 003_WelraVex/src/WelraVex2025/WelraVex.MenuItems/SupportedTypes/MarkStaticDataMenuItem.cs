@@ -8,6 +8,7 @@ using Microsoft.VisualStudio.Shell;
 using Microsoft.VisualStudio.Shell.Interop;
 using WelraVex.Database;
 using WelraVex.Extensions;
+using WelraVex.Utils;
 using WelraVex.VCS;
 
 namespace WelraVex.MenuItems

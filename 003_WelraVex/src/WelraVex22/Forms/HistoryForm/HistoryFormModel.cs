@@ -296,7 +296,7 @@ namespace WelraVex.Forms
 					OnPropertyChanged(nameof(PreviousRevision));
 					OnPropertyChanged(nameof(DiffPreviousHeader));
 					OnPropertyChanged(nameof(DiffSelectedHeader));
-				});
+				}, () => { });
 			}
 		}
 
@@ -359,7 +359,7 @@ namespace WelraVex.Forms
 			}
 			else if (_connection.Type == VersionControlSystem.VCS_Type.Git)
 			{
-				if (_repoGit == null) _repoGit = await LibGit2SharpRepo.Open(_connection, _progress, token, _parentWindow, suppressSslBypass: false);
+				if (_repoGit == null) _repoGit = await LibGit2SharpRepo.Open(_connection, _progress, token, _parentWindow);
 				var dbPrefix = _connection.RelPath_DatabaseLevel.Replace("\\", "/");
 				entries = await Task.Run(() =>
 				{
@@ -390,7 +390,7 @@ namespace WelraVex.Forms
 						.ToList();
 				}, token).ConfigureAwait(false);
 			}
-			else if (_connection.Type == VersionControlSystem.VCS_Type.SVN)
+			else if (_connection.Type == VersionControlSystem.VCS_Type.Subversion)
 			{
 				if (_repoSvn == null) _repoSvn = new Subversion(_connection, _connection.DatabaseContext);
 				if (!long.TryParse(revisionId, out var rev))
@@ -486,7 +486,7 @@ namespace WelraVex.Forms
 
 						if (_connection.Type == VersionControlSystem.VCS_Type.Git)
 						{
-							if (_repoGit == null) _repoGit = await LibGit2SharpRepo.Open(_connection, _progress, CancellationToken, _parentWindow, suppressSslBypass: false);
+							if (_repoGit == null) _repoGit = await LibGit2SharpRepo.Open(_connection, _progress, CancellationToken, _parentWindow);
 							var gitHistory = await Task.Run(() => GetGitHistory(targetPaths, count, startingAfterId, existingIds, CancellationToken));
 							foreach (var commit in gitHistory.entries)
 							{
@@ -496,7 +496,7 @@ namespace WelraVex.Forms
 							IsEmpty = (History.Count == 0);
 							await ApplyHistoryFilterAsync(_currentFilterQuery, CancellationToken);
 						}
-						else if (_connection.Type == VersionControlSystem.VCS_Type.SVN)
+						else if (_connection.Type == VersionControlSystem.VCS_Type.Subversion)
 						{
 							if (_repoSvn == null) _repoSvn = new Subversion(_connection, _connection.DatabaseContext);
 							long? startingAfterIdLong = null;
@@ -588,10 +588,10 @@ namespace WelraVex.Forms
 				var partitionResults = _repoGit!.GetHistoryFollowingRenames(path, count, startingAfterId);
 				foreach (var commit in partitionResults)
 				{
-					if (existingIds.Contains(commit.Id)) continue;
-					if (!allResults.ContainsKey(commit.Id))
+					if (existingIds.Contains(commit.Sha)) continue;
+					if (!allResults.ContainsKey(commit.Sha))
 					{
-						allResults.Add(commit.Id, commit);
+						allResults.Add(commit.Sha, commit);
 					}
 				}
 
@@ -763,7 +763,7 @@ namespace WelraVex.Forms
 
 			if (_connection.Type == VersionControlSystem.VCS_Type.Git)
 			{
-				if (_repoGit == null) _repoGit = await LibGit2SharpRepo.Open(_connection, _progress, CancellationToken, _parentWindow, suppressSslBypass: false);
+				if (_repoGit == null) _repoGit = await LibGit2SharpRepo.Open(_connection, _progress, CancellationToken, _parentWindow);
 				var script = await Task.Run(() => _repoGit.GetScriptAtRevision(revision, file.repoRelativePath));
 				if (useCache)
 				{
@@ -774,7 +774,7 @@ namespace WelraVex.Forms
 				}
 				return script;
 			}
-			else if (_connection.Type == VersionControlSystem.VCS_Type.SVN)
+			else if (_connection.Type == VersionControlSystem.VCS_Type.Subversion)
 			{
 				if (!long.TryParse(revision, out var rev)) throw new InvalidCastException("Selected revision id is not numeric");
 				if (_repoSvn == null) _repoSvn = new Subversion(_connection, _connection.DatabaseContext);

@@ -1,4 +1,4 @@
-using Framework;
+using WelraVex.Framework;
 using Microsoft.SqlServer.Management.Common;
 using Microsoft.SqlServer.Management.Smo;
 using System;
@@ -168,7 +168,7 @@ namespace WelraVex.VCS
                             {
                                 skeletonState = "SystemObject";
                             }
-                            else if (db.State != SqlSmoState.Existing && db.Status != DatabaseStatus.Normal && (int)db.Status != 0x200)
+                            else if (db.State != SqlSmoState.Existing || (db.Status != DatabaseStatus.Normal && (int)db.Status != 0x200))
                             {
                                 skeletonState = "NotOperational";
                             }
@@ -261,7 +261,7 @@ namespace WelraVex.VCS
                 return;
             }
 
-            var objects = await WelraVex.Database.DBObject.LoadAsync(isSqlJob ? Framework.ObjectContextMenuGroup.SQLJobs : Framework.ObjectContextMenuGroup.Database, connectionString, dbContext);
+            var objects = await WelraVex.Database.DBObject.LoadAsync(isSqlJob ? Framework.ObjectContextMenuGroup.JobFolder : Framework.ObjectContextMenuGroup.Database, connectionString, dbContext);
 
             if (objects.Count == 0)
             {

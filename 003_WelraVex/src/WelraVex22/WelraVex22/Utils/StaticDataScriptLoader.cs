@@ -107,7 +107,7 @@ namespace WelraVex.Utils
                 throw new ArgumentNullException("discoveredScripts");
             }
 
-            string dataFolderName = connectionInfo?.GetObjectTypeOutputFolderName(Framework.ObjectContextMenuGroup.Data)
+            string dataFolderName = connectionInfo?.GetObjectTypeOutputFolderName(Framework.ObjectContextMenuGroup.TableData)
                 ?? DefaultDataFolderName;
             bool putSchemaInFileName = connectionInfo?.PutSchemaInFileName ?? false;
 

@@ -47,7 +47,7 @@ namespace WelraVex.Utils.Toasts
 					=> new(ReminderToasts.GlobalCommitReminder()),
 
 				TriggerEventType.CommitSuccess when HasFinishedWalkthrough && IsTimeForAReview
-					=> new(GeneralToasts.NpsSurvey(), isSticky: true),
+					=> new(GeneralToasts.NpsSurvey(), suppressesReviewPrompt: true),
 
 				TriggerEventType.UserSubmittedFeedback => new(GeneralToasts.ThankYouForSendingMessage()),
 
@@ -62,7 +62,7 @@ namespace WelraVex.Utils.Toasts
 			return new ToastSelection(builder);
 		}
 
-		public enum TriggerEventType { Startup, ServerConnect, ServerConnectFirstTime, DbConnectSettingsOpen, CommitSuccess, UserSubmittedFeedback }
+		public enum TriggerEventType { Startup, ServerConnect, ServerConnectFirstTime, DbConnectSettingsOpen, CommitSuccess, UserSubmittedFeedback, ManualPrompt }
 
 		private static bool GetIsTimeForAReview(TriggerEventType triggerEvent, CommitSuccessContext context)
 		{
@@ -94,8 +94,8 @@ namespace WelraVex.Utils.Toasts
 					if (inputs.TryGetValue("reply", out object msg))
 					{
 						var form = new Forms.ContactFormModel(
-							args.Contains("prompt") ? args["prompt"] : "",
-							"", Forms.Purpose.Review
+							"", args.Contains("prompt") ? args["prompt"] : "",
+							Forms.Purpose.Review
 							, "Walkthrough"
 						)
 						{ Message = msg.ToString(), Action = Forms.FormAction.Send };
@@ -115,7 +115,7 @@ namespace WelraVex.Utils.Toasts
 					{
 						var sentiment = args.Contains("vsql-sentiment") ? args.GetEnum<ButtonHelper.Sentiment_Type>("vsql-sentiment") : ButtonHelper.Sentiment_Type.VeryNegative;
 						var prompt = args.Contains("prompt") ? args["prompt"] : "";
-						new Forms.ContactFormModel(prompt, "", Forms.Purpose.Review, "Feedbck") { Message = feedback, Action = Forms.FormAction.Send }.Send(true).ContinueWith(_ =>
+						new Forms.ContactFormModel("", prompt, Forms.Purpose.Review, "Feedbck") { Message = feedback, Action = Forms.FormAction.Send }.Send(true).ContinueWith(_ =>
 						{
 							WelraVex.Extensions.Extensions.ShowDialogWithinSsms(Forms.ContactForm.PostRating(prompt, (int)sentiment));
 						}).FireAndForget();
@@ -135,7 +135,7 @@ namespace WelraVex.Utils.Toasts
 					if (inputs.TryGetValue("CSO_Database", out var db))
 					{
 						var urn = new Microsoft.SqlServer.Management.Sdk.Sfc.Urn(db.ToString());
-						var dbCtx = Database.DatabaseContext.Load(urn);
+						var dbCtx = Database.DatabaseContext.Load(urn, WalkthroughToasts._latestConnection?.ConnectionString, WalkthroughToasts._latestConnection);
 						if (!await VCS.VersionControlSystem.ShowSettingsDialogOnUIThreadAsync(dbCtx).ConfigureAwait(false))
 							return;
 						await OfferCommitEntireDatabase(dbCtx);
@@ -180,7 +180,7 @@ namespace WelraVex.Utils.Toasts
 		{
 			var result = System.Windows.Forms.MessageBox.Show(Common.SsmsWindowHandle, $"Successfully configured version control for [{dbCtx.BaseComponentName}\\{dbCtx.DatabaseName}]\n{"Commit entire database now?"}",
 				"WelraVex", System.Windows.Forms.MessageBoxButtons.YesNo, System.Windows.Forms.MessageBoxIcon.Information, System.Windows.Forms.MessageBoxDefaultButton.Button1);
-			Logging.ApplicationLog.Trace(result == System.Windows.Forms.DialogResult.Yes ? "CommitDBPostSetupYes" : "CommitDBPostSetupNo", null);
+			Logging.ApplicationLog.Trace(result == System.Windows.Forms.DialogResult.Yes ? "CommitDBPostSetupYes" : "CommitDBPostSetupNo");
 			if (result == System.Windows.Forms.DialogResult.Yes)
 			{
 				// Switch to primary thread so that SMO doesn't get its feelings hurt
@@ -196,7 +196,7 @@ namespace WelraVex.Utils.Toasts
 
 				VCS.VersionControlSystem vcs = VCS.VersionControlSystem.Load(dbCtx, true);
 				if (vcs != null)
-					_ = await vcs.CommitAsync(dbObjects, VCS.VersionControlSystem.CommitContext_Type.Database, VCS.VersionControlSystem.CommitWorkflowMode.Commit);
+					await vcs.CommitAsync(dbObjects, VCS.VersionControlSystem.CommitContext_Type.Database, VCS.VersionControlSystem.CommitWorkflowMode.Commit);
 			}
 		}
 	}

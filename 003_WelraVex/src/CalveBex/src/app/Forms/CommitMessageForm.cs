@@ -6,6 +6,8 @@ using System.Linq;
 using System.Windows.Forms;
 using WelraVex.Extensions;
 using WelraVex.Logging;
+using WelraVex.Utils;
+using WelraVex.VCS;
 
 namespace WelraVex.Forms
 {

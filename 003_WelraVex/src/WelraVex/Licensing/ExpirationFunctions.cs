@@ -1,0 +1,43 @@
+using System;
+
+namespace WelraVex.Licensing
+{
+    /// <summary>The notification-bar text about the licence running out (empty when there is nothing to say).</summary>
+    internal static class ExpirationFunctions
+    {
+        /// <summary>How many days before the end a trial or subscription starts being announced.</summary>
+        internal const int WarningDays = 14;
+
+        private const string BuyUrl = "https://www.vendor.example/buy/";
+
+        public static string LicenseExpirationText() => LicenseExpirationText(LicenseModel.Instance, DateTime.Now);
+
+        internal static string LicenseExpirationText(LicenseModel license, DateTime now)
+        {
+            var today = now.Date;
+
+            if (license.TrialInfo is { } trial && license.IsActiveTrial)
+            {
+                var daysLeft = (trial.EndDate.Date - today).Days;
+                if (daysLeft > WarningDays)
+                    return string.Empty;
+                return (daysLeft <= 0 ? "Your WelraVex trial ends today." : $"Your WelraVex trial ends in {daysLeft} day{(daysLeft == 1 ? "" : "s")}.")
+                    + " Visit " + BuyUrl + " to purchase a license.";
+            }
+
+            if (license.IsExpiredTrial && !license.IsActivelyUsingFree)
+                return "Your WelraVex trial ended on " + license.TrialInfo!.EndDate.ToShortDateString() + ". Visit " + BuyUrl + " to purchase a license.";
+
+            if (license.IsPaidLicense && license.IsSubscription && license.UpgradeCutoffDate != DateTime.MaxValue)
+            {
+                var cutoff = license.UpgradeCutoffDate.Date;
+                if (today > cutoff)
+                    return "Your WelraVex subscription ended on " + cutoff.ToShortDateString() + ". Visit " + BuyUrl + " to renew.";
+                if ((cutoff - today).Days <= WarningDays)
+                    return "Your WelraVex subscription ends on " + cutoff.ToShortDateString() + ". Visit " + BuyUrl + " to renew.";
+            }
+
+            return string.Empty;
+        }
+    }
+}

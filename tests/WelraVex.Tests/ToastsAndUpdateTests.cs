@@ -1,0 +1,128 @@
+using System;
+using System.IO;
+using System.Net;
+using System.Net.Sockets;
+using System.Reflection;
+using System.Text;
+using System.Threading;
+using System.Threading.Tasks;
+using System.Windows.Forms;
+using Microsoft.Toolkit.Uwp.Notifications;
+using WelraVex.Forms;
+using WelraVex.Utils;
+using WelraVex.Utils.Toasts;
+using Xunit;
+using Trigger = WelraVex.Utils.Toasts.Logic.TriggerEventType;
+
+namespace WelraVex.Tests
+{
+	public class ToastsAndUpdateTests : IDisposable
+	{
+		private readonly string _home = Path.Combine(Path.GetTempPath(), "welravex-toasts-" + Guid.NewGuid().ToString("N"));
+
+		public ToastsAndUpdateTests()
+		{
+			Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", _home);
+			Settings.Load(); // a new user: default settings, no connections
+			// web requests go to a port on this machine, never out
+			Settings.CurrentSettings.UpdateProxyChoice = Settings.ProxyChoice.Manual;
+			Settings.CurrentSettings.UpdateProxyType = Settings.ProxyType.HTTP;
+			Settings.CurrentSettings.UpdateProxyIP = "localhost";
+			Settings.CurrentSettings.UpdateProxyPort = 1;
+		}
+
+		public void Dispose()
+		{
+			Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", null);
+			try { Directory.Delete(_home, true); } catch (IOException) { }
+		}
+
+		private static string Shown(ToastSelection selection) =>
+			selection == null ? null : ToastArguments.Parse(selection.Builder.Content.Launch)[Logic.TOAST_NAME_ARGS_KEY];
+
+		[Fact]
+		public void WalkthroughLeadsToFirstCommitThenReviewComesLater()
+		{
+			Assert.Equal("Welcome", Shown(Logic.GetToastContent(Trigger.Startup)));
+			Assert.Equal("CommitSuccess", Shown(Logic.GetToastContent(Trigger.CommitSuccess, new CommitSuccessContext(null))));
+			Assert.Null(Logic.GetToastContent(Trigger.CommitSuccess));
+
+			Settings.CurrentSettings.LastCommit = DateTimeOffset.Now.AddDays(-2);
+			Assert.Null(Logic.GetToastContent(Trigger.Startup)); // walkthrough finished
+			var review = Logic.GetToastContent(Trigger.CommitSuccess, new CommitSuccessContext(DateTimeOffset.Now.AddDays(-2)));
+			Assert.Equal("NpsSurvey", Shown(review));
+			Assert.True(review.SuppressesReviewPrompt);
+			Assert.Null(Logic.GetToastContent(Trigger.CommitSuccess, new CommitSuccessContext(DateTimeOffset.Now.AddHours(-1))));
+
+			Settings.CurrentSettings.LastReview = DateTimeOffset.Now.AddDays(-10);
+			Assert.Null(Logic.GetToastContent(Trigger.CommitSuccess, new CommitSuccessContext(DateTimeOffset.Now.AddDays(-2))));
+		}
+
+		[Fact]
+		public async Task UpdateCheckKeepsToItsFrequencyAndToOncePerSession()
+		{
+			// other tests' windows may have checked already in this process
+			typeof(UpdateCheck).GetField("lastCheck", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, DateTime.MinValue);
+			var server = new TcpListener(IPAddress.Loopback, 0);
+			server.Start();
+			int requests = 0;
+			_ = Task.Run(async () =>
+			{
+				while (true)
+				{
+					using var client = await server.AcceptTcpClientAsync();
+					Interlocked.Increment(ref requests);
+					var stream = client.GetStream();
+					var reader = new StreamReader(stream, Encoding.ASCII);
+					while (!string.IsNullOrEmpty(await reader.ReadLineAsync())) { }
+					// the update server is https: through a proxy that asks for credentials it can't go further
+					var reply = Encoding.ASCII.GetBytes("HTTP/1.1 407 Proxy Authentication Required\r\nContent-Length: 0\r\nConnection: close\r\n\r\n");
+					await stream.WriteAsync(reply, 0, reply.Length);
+				}
+			});
+			var s = Settings.CurrentSettings;
+			s.UpdateProxyPort = ((IPEndPoint)server.LocalEndpoint).Port;
+			s.UpdateCheckFrequency = Settings.UpdateCheckFrequency_Type.Weekly;
+			try
+			{
+				s.UpdateCheckLastChecked = DateTime.Now.AddDays(-2);
+				await UpdateCheck.CheckForNewUpdate(true);
+				Assert.Equal(0, requests);
+
+				s.UpdateCheckLastChecked = DateTime.Now.AddDays(-8);
+				await UpdateCheck.CheckForNewUpdate(true);
+				Assert.Equal(1, requests);
+				Assert.Equal(UpdateCheck.UpdateStatus_Type.ProxyError, UpdateCheck.UpdateStatus);
+
+				s.UpdateCheckLastChecked = DateTime.Now.AddDays(-8);
+				await UpdateCheck.CheckForNewUpdate(true); // already checked in this session
+				Assert.Equal(1, requests);
+				Assert.Equal("Update check failed - please verify that your proxy settings are correct", await UpdateCheck.GetNewVersionText(false));
+			}
+			finally
+			{
+				server.Stop();
+			}
+		}
+
+		[Fact]
+		public void ContactFormRefusesEmptyMessageAndBadEmail()
+		{
+			using var form = new ContactForm();
+			TextBox Box(string name) => (TextBox)typeof(ContactForm).GetField(name, BindingFlags.NonPublic | BindingFlags.Instance).GetValue(form);
+			form.Show();
+			Box("txtMessage").Text = "";
+			Assert.False(form.ValidateChildren());
+
+			Box("txtMessage").Text = "Where do I find the history?";
+			((CheckBox)typeof(ContactForm).GetField("chkEmail", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(form)).Checked = true;
+			Box("txtEmail").Text = "not an address";
+			Assert.False(form.ValidateChildren());
+
+			Box("txtEmail").Text = "ann@example.com";
+			Assert.True(form.ValidateChildren());
+			Box("txtMessage").Text = "";
+			form.ValidateChildren(); // nothing left to send on close
+		}
+	}
+}
