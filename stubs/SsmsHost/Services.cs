@@ -44,11 +44,9 @@ namespace SsmsHost
 			var context = new ActionContext();
 			var server = node;
 			while (server.Owner != null) server = server.Owner;
-			var info = new SqlConnectionInfoWithConnection(((SqlConnectionInfo)server.Connection).ServerName)
-			{
-				UseIntegratedSecurity = ((SqlConnectionInfo)server.Connection).UseIntegratedSecurity,
-			};
-			context["ssms:ConnectionInfo"] = info;
+			// SSMS puts a SqlConnectionInfoWithConnection here; its ServerConnection needs Microsoft.Data.SqlClient's SqlConnection,
+			// which cannot start under mono (and then crashes the process from its finalizer). So the plain connection info.
+			context["ssms:ConnectionInfo"] = server.Connection;
 			if (node.Context != null)
 			{
 				context["ssms:UrnPath"] = node.Context;

@@ -49,7 +49,9 @@ namespace Microsoft.VisualStudio.Shell
 		public async Task LoadAsync(IServiceProvider site, CancellationToken cancellationToken)
 		{
 			_site = site;
-			ThreadHelper.JoinableTaskContext = ThreadHelper.JoinableTaskContext ?? new JoinableTaskContext();
+			// The thread that loads packages is the host's main (UI) thread.
+			if (!ThreadHelper.JoinableTaskContext.IsOnMainThread)
+				ThreadHelper.JoinableTaskContext = new JoinableTaskContext();
 			await InitializeAsync(cancellationToken, new Progress<ServiceProgressData>());
 		}
 

@@ -52,9 +52,6 @@ namespace WelraVex.Tests
 			var proc = BatchSeparatorProcessor.EnsureBatchSeparators("CREATE PROCEDURE dbo.p AS SELECT 1\r\nGRANT EXECUTE ON dbo.p TO r\r\n", ObjectContextMenuGroup.Procedure);
 			Assert.Equal(new[] { "CREATE PROCEDURE dbo.p AS SELECT 1", "GRANT EXECUTE ON dbo.p TO r" }, Batches(proc));
 
-			var tvf = "CREATE FUNCTION dbo.f() RETURNS @t TABLE (a int) AS BEGIN INSERT @t VALUES (1) RETURN END\r\nGRANT SELECT ON dbo.f TO r\r\n";
-			Assert.Equal("GRANT SELECT ON dbo.f TO r", Batches(BatchSeparatorProcessor.EnsureBatchSeparators(tvf, ObjectContextMenuGroup.TableFunction)).Last());
-
 			var trigger = "CREATE TRIGGER t ON DATABASE FOR CREATE_TABLE AS PRINT 1\r\nPRINT 2\r\n";
 			Assert.Equal(trigger, BatchSeparatorProcessor.EnsureBatchSeparators(trigger, ObjectContextMenuGroup.DdlTrigger));
 

@@ -4,7 +4,6 @@ using System.Net;
 using System.Net.Sockets;
 using System.Reflection;
 using System.Text;
-using System.Threading;
 using System.Threading.Tasks;
 using System.Windows.Forms;
 using Microsoft.Toolkit.Uwp.Notifications;
@@ -16,6 +15,7 @@ using Trigger = WelraVex.Utils.Toasts.Logic.TriggerEventType;
 
 namespace WelraVex.Tests
 {
+	[Collection("XDG_CONFIG_HOME")] // shares the settings folder variable with the other tests that set it
 	public class ToastsAndUpdateTests : IDisposable
 	{
 		private readonly string _home = Path.Combine(Path.GetTempPath(), "welravex-toasts-" + Guid.NewGuid().ToString("N"));
@@ -63,45 +63,43 @@ namespace WelraVex.Tests
 		{
 			// other tests' windows may have checked already in this process
 			typeof(UpdateCheck).GetField("lastCheck", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, DateTime.MinValue);
-			var server = new TcpListener(IPAddress.Loopback, 0);
-			server.Start();
-			int requests = 0;
+			// the update server is https: through this proxy, which asks for credentials, it goes no further
+			var proxy = new TcpListener(IPAddress.Loopback, 0);
+			proxy.Start();
 			_ = Task.Run(async () =>
 			{
 				while (true)
 				{
-					using var client = await server.AcceptTcpClientAsync();
-					Interlocked.Increment(ref requests);
+					using var client = await proxy.AcceptTcpClientAsync();
 					var stream = client.GetStream();
 					var reader = new StreamReader(stream, Encoding.ASCII);
 					while (!string.IsNullOrEmpty(await reader.ReadLineAsync())) { }
-					// the update server is https: through a proxy that asks for credentials it can't go further
 					var reply = Encoding.ASCII.GetBytes("HTTP/1.1 407 Proxy Authentication Required\r\nContent-Length: 0\r\nConnection: close\r\n\r\n");
 					await stream.WriteAsync(reply, 0, reply.Length);
 				}
 			});
 			var s = Settings.CurrentSettings;
-			s.UpdateProxyPort = ((IPEndPoint)server.LocalEndpoint).Port;
+			s.UpdateProxyPort = ((IPEndPoint)proxy.LocalEndpoint).Port;
 			s.UpdateCheckFrequency = Settings.UpdateCheckFrequency_Type.Weekly;
 			try
 			{
-				s.UpdateCheckLastChecked = DateTime.Now.AddDays(-2);
+				var twoDaysAgo = s.UpdateCheckLastChecked = DateTime.Now.AddDays(-2);
 				await UpdateCheck.CheckForNewUpdate(true);
-				Assert.Equal(0, requests);
+				Assert.Equal(twoDaysAgo, s.UpdateCheckLastChecked); // weekly: not yet
 
 				s.UpdateCheckLastChecked = DateTime.Now.AddDays(-8);
 				await UpdateCheck.CheckForNewUpdate(true);
-				Assert.Equal(1, requests);
+				Assert.True(DateTime.Now - s.UpdateCheckLastChecked < TimeSpan.FromMinutes(1));
 				Assert.Equal(UpdateCheck.UpdateStatus_Type.ProxyError, UpdateCheck.UpdateStatus);
 
-				s.UpdateCheckLastChecked = DateTime.Now.AddDays(-8);
-				await UpdateCheck.CheckForNewUpdate(true); // already checked in this session
-				Assert.Equal(1, requests);
+				var eightDaysAgo = s.UpdateCheckLastChecked = DateTime.Now.AddDays(-8);
+				await UpdateCheck.CheckForNewUpdate(true);
+				Assert.Equal(eightDaysAgo, s.UpdateCheckLastChecked); // already checked in this session
 				Assert.Equal("Update check failed - please verify that your proxy settings are correct", await UpdateCheck.GetNewVersionText(false));
 			}
 			finally
 			{
-				server.Stop();
+				proxy.Stop();
 			}
 		}
 

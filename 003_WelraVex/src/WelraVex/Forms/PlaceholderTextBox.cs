@@ -155,24 +155,17 @@ namespace WelraVex.Forms
             set { _placeholderLabel.ForeColor = value; }
         }
 
-        // Mono draws the edit box as its own child control, over ours: the label then goes inside that edit box.
-        private static readonly System.Reflection.FieldInfo MonoEditBoxField =
-            typeof(ComboBox).GetField("textbox_ctrl", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance);
+        // Mono draws its edit box as a child control that covers ours and paints over any overlay: there the hint is not shown.
+        private static readonly bool IsMonoComboBox =
+            typeof(ComboBox).GetField("textbox_ctrl", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance) != null;
 
         private void UpdatePlaceholder()
         {
+            if (IsMonoComboBox)
+                return;
             _placeholderLabel.Font = Font;
-            if (MonoEditBoxField?.GetValue(this) is Control editBox)
-            {
-                if (_placeholderLabel.Parent != editBox)
-                    editBox.Controls.Add(_placeholderLabel);
-                _placeholderLabel.SetBounds(0, 0, editBox.ClientSize.Width, editBox.ClientSize.Height);
-            }
-            else
-            {
-                _placeholderLabel.SetBounds(3, 3,
-                    Math.Max(0, ClientSize.Width - SystemInformation.VerticalScrollBarWidth - 6), Math.Max(0, ClientSize.Height - 6));
-            }
+            _placeholderLabel.SetBounds(3, 3,
+                Math.Max(0, ClientSize.Width - SystemInformation.VerticalScrollBarWidth - 6), Math.Max(0, ClientSize.Height - 6));
             _placeholderLabel.Visible = Enabled && string.IsNullOrEmpty(Text) && !_entered
                 && !string.IsNullOrEmpty(_placeholderLabel.Text);
             if (_placeholderLabel.Visible)

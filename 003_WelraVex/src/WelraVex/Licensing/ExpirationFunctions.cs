@@ -2,7 +2,10 @@ using System;
 
 namespace WelraVex.Licensing
 {
-    /// <summary>The notification-bar text about the licence running out (empty when there is nothing to say).</summary>
+    /// <summary>
+    /// The notification-bar text about the licence running out (empty when there is nothing to say).
+    /// The link ends the text before a final '.', which the bar's link reader (GetLink) drops.
+    /// </summary>
     internal static class ExpirationFunctions
     {
         /// <summary>How many days before the end a trial or subscription starts being announced.</summary>
@@ -21,20 +24,20 @@ namespace WelraVex.Licensing
                 var daysLeft = (trial.EndDate.Date - today).Days;
                 if (daysLeft > WarningDays)
                     return string.Empty;
-                return (daysLeft <= 0 ? "Your WelraVex trial ends today." : $"Your WelraVex trial ends in {daysLeft} day{(daysLeft == 1 ? "" : "s")}.")
-                    + " Visit " + BuyUrl + " to purchase a license.";
+                return (daysLeft <= 0 ? "WelraVex trial ends today." : $"WelraVex trial ends in {daysLeft} day{(daysLeft == 1 ? "" : "s")}.")
+                    + " Purchase a license at " + BuyUrl + ".";
             }
 
             if (license.IsExpiredTrial && !license.IsActivelyUsingFree)
-                return "Your WelraVex trial ended on " + license.TrialInfo!.EndDate.ToShortDateString() + ". Visit " + BuyUrl + " to purchase a license.";
+                return "WelraVex trial ended on " + license.TrialInfo!.EndDate.ToShortDateString() + ". Purchase a license at " + BuyUrl + ".";
 
             if (license.IsPaidLicense && license.IsSubscription && license.UpgradeCutoffDate != DateTime.MaxValue)
             {
                 var cutoff = license.UpgradeCutoffDate.Date;
                 if (today > cutoff)
-                    return "Your WelraVex subscription ended on " + cutoff.ToShortDateString() + ". Visit " + BuyUrl + " to renew.";
+                    return "WelraVex subscription ended on " + cutoff.ToShortDateString() + ". Renew at " + BuyUrl + ".";
                 if ((cutoff - today).Days <= WarningDays)
-                    return "Your WelraVex subscription ends on " + cutoff.ToShortDateString() + ". Visit " + BuyUrl + " to renew.";
+                    return "WelraVex subscription ends on " + cutoff.ToShortDateString() + ". Renew at " + BuyUrl + ".";
             }
 
             return string.Empty;

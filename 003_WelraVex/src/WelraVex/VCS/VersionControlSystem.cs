@@ -306,7 +306,7 @@ namespace WelraVex.VCS
             await VCSFile.LoadAllRepoScriptsAsync(files, _cancellationToken);
 
             var changes = files
-                .Where(x => !x.Data.IsIgnored && x.Data.IsUnreadable != true)
+                .Where(x => !x.Data.IsIgnored && x.Data.IsUnreadable != true && (x.IsInDB || x.IsInRepo))
                 .Where(x => !x.IsInRepo || !VCSFile.ScriptsMatch(x.Data.Script, x.GetRepoScript()))
                 .ToList();
 

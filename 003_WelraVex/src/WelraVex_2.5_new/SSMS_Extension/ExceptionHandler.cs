@@ -54,7 +54,7 @@ public static class ExceptionHandler
 	}
 
 	/// <param name="show">Also opens the error dialog.</param>
-	/// <param name="handleSilently">False opens the error dialog too.</param>
+	/// <param name="handleSilently">Accepted for the callers; a warning is always only written to the log unless <paramref name="show"/>.</param>
 	public static void Warn(this Exception ex, string id, string? info = null, bool writeToLogFile = false, bool show = false, bool handleSilently = true)
 	{
 		try
@@ -73,7 +73,7 @@ public static class ExceptionHandler
 			ExceptionHandler_Minimal.LogSafely(ex, id, false, true);
 		}
 
-		if (show || !handleSilently)
+		if (show)
 		{
 			ShowErrorDialog(ex);
 		}
