@@ -1,10 +1,8 @@
 using System;
-using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Reflection;
-using System.Runtime.Serialization;
 using System.Threading.Tasks;
 using System.Windows.Forms;
 using Microsoft.SqlServer.Management.Common;
@@ -21,23 +19,17 @@ namespace WelraVex.Tests
 {
 	/// <summary>Jobs 4-7: the commit menus on Object Explorer nodes, up to the step that reads the database (no SQL Server here).</summary>
 	[Collection("XDG_CONFIG_HOME")]
-	public class CommitMenuTests : IDisposable
+	public class CommitMenuTests : TempSettingsFolder
 	{
 		private const BindingFlags Private = BindingFlags.NonPublic | BindingFlags.Instance;
-		private readonly string _home = Path.Combine(Path.GetTempPath(), "welravex-commitmenu-" + Guid.NewGuid().ToString("N"));
 		private readonly DatabaseContext _db;
 		private readonly Node _server, _database, _tables, _customer;
 
 		public CommitMenuTests()
 		{
-			Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", _home);
 			var name = "Db" + Guid.NewGuid().ToString("N").Substring(0, 8);
-			var ctor = typeof(DatabaseContext).GetConstructors(Private).Single(c => c.GetParameters().Length == 5);
-			var serverContext = FormatterServices.GetUninitializedObject(ctor.GetParameters()[4].ParameterType);
-			_db = (DatabaseContext)ctor.Invoke(new object[] { null, "Server=SRV;Database=" + name, "SRV", name, serverContext });
 			// the context SSMS's connection would give for this database's nodes
-			var cache = (ConcurrentDictionary<string, DatabaseContext>)typeof(DatabaseContext).GetField("_cache", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null);
-			cache["SRV|" + name] = _db;
+			_db = TestDatabase.Context("SRV", name, cached: true);
 
 			_server = new Node(null, "SRV", "Server[@Name='SRV']");
 			_database = new Node(_server, name, $"Database[@Name='{name}']");
@@ -45,16 +37,10 @@ namespace WelraVex.Tests
 			_customer = new Node(_tables, "Customer", "Table[@Name='Customer' and @Schema='dbo']");
 		}
 
-		public void Dispose()
-		{
-			Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", null);
-			try { Directory.Delete(_home, true); } catch (IOException) { }
-		}
-
 		/// <summary>Connects the database to a folder, as the settings dialog saves it.</summary>
 		private ConnectionInfo Connect()
 		{
-			new ConnectionInfo(_db, Directory.CreateDirectory(Path.Combine(_home, "repo")).FullName, VersionControlSystem.VCS_Type.Folder, ConnectionInfo.Protocol_Type.Local, _ => false).Save();
+			new ConnectionInfo(_db, Directory.CreateDirectory(Path.Combine(Home, "repo")).FullName, VersionControlSystem.VCS_Type.Folder, ConnectionInfo.Protocol_Type.Local, _ => false).Save();
 			return ConnectionInfo.Load(_db);
 		}
 
@@ -68,7 +54,7 @@ namespace WelraVex.Tests
 			Assert.Equal(VersionControlSystem.CommitWorkflowMode.Scan, typeof(CommitDatabaseMenuItem).GetProperty("WorkflowMode", Private).GetValue(scan));
 
 			var folder = VersionControlSystem.Load(Connect(), _db);
-			var files = folder.GetVcsFileObjects(new List<DBObject> { Table("Customer") }, Path.Combine(_home, "repo"));
+			var files = folder.GetVcsFileObjects(new List<DBObject> { Table("Customer") }, Path.Combine(Home, "repo"));
 			using var form = new CommitMessageForm(files, _db, "SRV\\" + _db.DatabaseName, CommitMessageForm.CommitMessageFormMode.Scan);
 			form.Show();
 			Button Btn(string name) => (Button)form.Controls.Find(name, true).Single();

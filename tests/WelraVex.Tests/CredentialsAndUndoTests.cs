@@ -1,10 +1,7 @@
 using System;
-using System.IO;
 using System.Linq;
 using System.Net;
-using System.Net.Sockets;
 using System.Reflection;
-using System.Runtime.Serialization;
 using System.Security.Cryptography.X509Certificates;
 using System.Text;
 using System.Threading;
@@ -22,20 +19,11 @@ using VCS_Type = WelraVex.VCS.VersionControlSystem.VCS_Type;
 namespace WelraVex.Tests
 {
 	[Collection("XDG_CONFIG_HOME")] // the settings (trusted certificates) and the credential store go to a temp settings folder
-	public class CredentialsAndUndoTests : IDisposable
+	public class CredentialsAndUndoTests : TempSettingsFolder
 	{
-		private readonly string _home = Path.Combine(Path.GetTempPath(), "welravex-creds-" + Guid.NewGuid().ToString("N"));
-
 		public CredentialsAndUndoTests()
 		{
-			Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", _home);
 			Settings.Load();
-		}
-
-		public void Dispose()
-		{
-			Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", null);
-			try { Directory.Delete(_home, true); } catch (IOException) { }
 		}
 
 		private class ServerCert : CertificateX509
@@ -47,13 +35,7 @@ namespace WelraVex.Tests
 		[Fact]
 		public async Task SavedCredentialIsWhatGitAuthHandsLibGit2SharpForTheRemote()
 		{
-			var probe = new TcpListener(IPAddress.Loopback, 0);
-			probe.Start();
-			int port = ((IPEndPoint)probe.LocalEndpoint).Port;
-			probe.Stop();
-			using var listener = new HttpListener();
-			listener.Prefixes.Add($"http://127.0.0.1:{port}/");
-			listener.Start();
+			using var listener = LocalHttp.Listen(out int port);
 			string received = null;
 			var server = Task.Run(async () =>
 			{
@@ -115,8 +97,7 @@ namespace WelraVex.Tests
 		[Fact]
 		public void SubversionLockToggleAsksTheRepositoryAndReportsNothingWhenItFails()
 		{
-			var ctor = typeof(DatabaseContext).GetConstructors(BindingFlags.NonPublic | BindingFlags.Instance).Single(c => c.GetParameters().Length == 5);
-			var db = (DatabaseContext)ctor.Invoke(new object[] { null, "Server=srv;Database=Sales", "srv", "Sales", FormatterServices.GetUninitializedObject(ctor.GetParameters()[4].ParameterType) });
+			var db = TestDatabase.Context("srv", "Sales");
 			var conn = new ConnectionInfo(db, "https://svn.example.com/repo/trunk", VCS_Type.Subversion, ConnectionInfo.Protocol_Type.HTTPS, _ => false);
 			var datum = new DBObject(ObjectContextMenuGroup.Procedure, "Server=srv", db, "GetOrders", "dbo");
 			var progress = new Reports();

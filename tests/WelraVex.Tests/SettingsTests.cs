@@ -1,8 +1,6 @@
 using System;
 using System.IO;
 using System.Linq;
-using System.Reflection;
-using System.Runtime.Serialization;
 using System.Windows.Forms;
 using LibGit2Sharp;
 using WelraVex.Database;
@@ -14,34 +12,25 @@ using VCS_Type = WelraVex.VCS.VersionControlSystem.VCS_Type;
 namespace WelraVex.Tests
 {
 	[Collection("XDG_CONFIG_HOME")] // tests that point the settings folder elsewhere must not run at the same time
-	public class SettingsTests : IDisposable
+	public class SettingsTests : TempSettingsFolder
 	{
-		private readonly string _home = Path.Combine(Path.GetTempPath(), "welravex-settings-" + Guid.NewGuid().ToString("N"));
 		private readonly string _repo;
 		private string[] _gitGlobalPaths;
 
 		public SettingsTests()
 		{
-			Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", _home);
-			_repo = Directory.CreateDirectory(Path.Combine(_home, "repo")).FullName;
+			_repo = Directory.CreateDirectory(Path.Combine(Home, "repo")).FullName;
 		}
 
-		public void Dispose()
+		public override void Dispose()
 		{
-			Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", null);
 			if (_gitGlobalPaths != null)
 				GlobalSettings.SetConfigSearchPaths(ConfigurationLevel.Global, _gitGlobalPaths);
-			try { Directory.Delete(_home, true); } catch (IOException) { }
+			base.Dispose();
 		}
 
 		/// <summary>The context of a database the Object Explorer node points at (no SQL Server is needed to connect it to version control).</summary>
-		private static DatabaseContext Db(string server, string database)
-		{
-			var ctor = typeof(DatabaseContext).GetConstructors(BindingFlags.NonPublic | BindingFlags.Instance)
-				.Single(c => c.GetParameters().Length == 5);
-			var serverContext = FormatterServices.GetUninitializedObject(ctor.GetParameters()[4].ParameterType);
-			return (DatabaseContext)ctor.Invoke(new object[] { null, $"Server={server};Database={database}", server, database, serverContext });
-		}
+		private static DatabaseContext Db(string server, string database) => TestDatabase.Context(server, database);
 
 		private SettingsFormModel FolderModel(DatabaseContext db)
 		{
@@ -93,7 +82,7 @@ namespace WelraVex.Tests
 			var source = Db("SQLHOST", "Orders");
 			var model = FolderModel(source);
 			Assert.NotNull(model.Save(null).GetAwaiter().GetResult());
-			var file = Path.Combine(_home, "orders.xml");
+			var file = Path.Combine(Home, "orders.xml");
 			model.ExportTo(file);
 
 			var target = Db("OTHERHOST", "OrdersCopy");
@@ -135,7 +124,7 @@ namespace WelraVex.Tests
 		{
 			Settings.Load(); // defaults: the temp folder has no settings file yet
 			_gitGlobalPaths = GlobalSettings.GetConfigSearchPaths(ConfigurationLevel.Global).ToArray();
-			GlobalSettings.SetConfigSearchPaths(ConfigurationLevel.Global, _home);
+			GlobalSettings.SetConfigSearchPaths(ConfigurationLevel.Global, Home);
 			using (var form = new GlobalSettingsForm(2))
 			{
 				form.Show();
@@ -146,7 +135,7 @@ namespace WelraVex.Tests
 			}
 			Settings.Load();
 			Assert.Equal(321, Settings.CurrentSettings.DependencyChunkSize);
-			Assert.Contains("name = Ann Tester", File.ReadAllText(Path.Combine(_home, ".gitconfig")));
+			Assert.Contains("name = Ann Tester", File.ReadAllText(Path.Combine(Home, ".gitconfig")));
 
 			using (var form = new GlobalSettingsForm())
 			{

@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.IO;
 using System.Linq;
 using Microsoft.SqlServer.Management;
 using Microsoft.SqlServer.Management.Common;
@@ -14,20 +13,12 @@ using Xunit;
 namespace WelraVex.Tests
 {
 	[Collection("XDG_CONFIG_HOME")] // shares the settings folder variable with the other tests that set it
-	public class StartupTests : IDisposable
+	public class StartupTests : TempSettingsFolder
 	{
-		private readonly string _home = Path.Combine(Path.GetTempPath(), "welravex-startup-" + Guid.NewGuid().ToString("N"));
-
-		public StartupTests()
-		{
-			Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", _home);
-		}
-
-		public void Dispose()
+		public override void Dispose()
 		{
 			ServiceCache.ServiceProvider = null;
-			Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", null);
-			try { Directory.Delete(_home, true); } catch (IOException) { }
+			base.Dispose();
 		}
 
 		[Fact]

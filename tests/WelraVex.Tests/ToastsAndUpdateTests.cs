@@ -16,25 +16,16 @@ using Trigger = WelraVex.Utils.Toasts.Logic.TriggerEventType;
 namespace WelraVex.Tests
 {
 	[Collection("XDG_CONFIG_HOME")] // shares the settings folder variable with the other tests that set it
-	public class ToastsAndUpdateTests : IDisposable
+	public class ToastsAndUpdateTests : TempSettingsFolder
 	{
-		private readonly string _home = Path.Combine(Path.GetTempPath(), "welravex-toasts-" + Guid.NewGuid().ToString("N"));
-
 		public ToastsAndUpdateTests()
 		{
-			Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", _home);
 			Settings.Load(); // a new user: default settings, no connections
 			// web requests go to a port on this machine, never out
 			Settings.CurrentSettings.UpdateProxyChoice = Settings.ProxyChoice.Manual;
 			Settings.CurrentSettings.UpdateProxyType = Settings.ProxyType.HTTP;
 			Settings.CurrentSettings.UpdateProxyIP = "localhost";
 			Settings.CurrentSettings.UpdateProxyPort = 1;
-		}
-
-		public void Dispose()
-		{
-			Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", null);
-			try { Directory.Delete(_home, true); } catch (IOException) { }
 		}
 
 		private static string Shown(ToastSelection selection) =>

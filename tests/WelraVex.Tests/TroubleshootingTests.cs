@@ -2,7 +2,6 @@ using System;
 using System.IO;
 using System.Linq;
 using System.Net;
-using System.Net.Sockets;
 using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
@@ -92,13 +91,7 @@ namespace WelraVex.Tests
 		[Fact]
 		public async Task GitLabAuthorFallsBackToPrivateTokenAndConfirmedEmail()
 		{
-			var probe = new TcpListener(IPAddress.Loopback, 0);
-			probe.Start();
-			int port = ((IPEndPoint)probe.LocalEndpoint).Port;
-			probe.Stop();
-			using var listener = new HttpListener();
-			listener.Prefixes.Add($"http://127.0.0.1:{port}/");
-			listener.Start();
+			using var listener = LocalHttp.Listen(out int port);
 			var server = Task.Run(async () =>
 			{
 				// Like GitLab before 14.0: Bearer is refused, Private-Token works; the profile has no e-mail.
