@@ -402,13 +402,6 @@ namespace WelraVex.Extensions
 				progress.Report(message, MessageType.Info, id);
 		}
 
-		/// <summary>Reports that the operation was given up (e.g. cancelled before it began).</summary>
-		public static void Aborted(this IProgress<ProgressLog> progress, string message, string id = null)
-		{
-			if (progress != null)
-				progress.Report(message, MessageType.Cancel, id);
-		}
-
 		public static void Report(this IProgress<ProgressLog> progress, string message, MessageType type, string id = null)
 		{
 			if (progress != null)
@@ -577,7 +570,7 @@ namespace WelraVex.Extensions
 		/// <summary>Whether a Subversion operation stopped because the user cancelled it.</summary>
 		public static bool IsSvnOperationCancelled(this Exception ex)
 		{
-			return ex.GetAllExceptions().Any(e => e.GetType().Name == "SvnOperationCanceledException");
+			return ex.GetType().Name == "SvnOperationCanceledException";
 		}
 
 		/// <summary>Whether the URN belongs to SQL Server Agent (the jobs) rather than to a database.</summary>
